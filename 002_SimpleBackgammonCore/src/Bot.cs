@@ -22,6 +22,14 @@ public static partial class Bot
             maxNodes = nodes;
             milliseconds = ms;
         }
+
+        public void Tick()
+        {
+            Nodes++;
+            Cancel.ThrowIfCancellationRequested();
+            if (Nodes > maxNodes || clock.ElapsedMilliseconds > milliseconds)
+                throw new Limit();
+        }
     }
 
     /// <summary>
