@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using SimpleBackgammon.Core;
+using Match = SimpleBackgammon.Core.Match;
 
 namespace SimpleBackgammon.Online {
 [Serializable] public sealed class Pair { public int w; public int b; }
@@ -72,7 +73,7 @@ public sealed class RemoteState {
         // rejects the whole state.
         if (offer != null && offer.from != 0) {
             if (offer.kind != "cube" && offer.kind != "resign") throw new FormatException("Unknown offer.");
-            var kind = offer.kind == "cube" ? OfferKind.Cube : OfferKind.Resign;
+            var kind = offer.kind == "cube" ? OfferKind.Double : OfferKind.Resignation;
             checkedOffer = new Offer(kind, offer.from, offer.level, offer.chain);
         }
         return Match.FromOnline(board.ToBoard(), target, scores.w, scores.b, round,

@@ -114,7 +114,7 @@ namespace SimpleBackgammon.Presentation
 
         public BoardView()
         {
-            languageDirection = LanguageDirection.Ltr;
+            languageDirection = LanguageDirection.LTR;
             style.flexGrow = 1; style.minHeight = 100; style.overflow = Overflow.Hidden;
             generateVisualContent += Draw;
             RegisterCallback<GeometryChangedEvent>(_ => Arrange());
@@ -302,8 +302,8 @@ namespace SimpleBackgammon.Presentation
             // U+0590..U+08FF. Numbers and Latin text stay left-to-right even in an RTL UI.
             label.languageDirection = UiText.RightToLeft &&
                                       label.text.Any(c => c >= 0x590 && c <= 0x8FF)
-                ? LanguageDirection.Rtl
-                : LanguageDirection.Ltr;
+                ? LanguageDirection.RTL
+                : LanguageDirection.LTR;
             label.style.unityTextGenerator = TextGeneratorType.Advanced;
             label.style.position = Position.Absolute;
             label.style.left = origin.x + r.x * scale; label.style.top = origin.y + r.y * scale;
@@ -397,7 +397,7 @@ namespace SimpleBackgammon.Presentation
         public static void Apply(VisualElement root, bool rtl)
         {
             root.EnableInClassList("sgb-rtl", rtl);
-            root.languageDirection = rtl ? LanguageDirection.Rtl : LanguageDirection.Ltr;
+            root.languageDirection = rtl ? LanguageDirection.RTL : LanguageDirection.LTR;
             Walk(root, rtl, false);
         }
 
@@ -408,7 +408,7 @@ namespace SimpleBackgammon.Presentation
             // underneath it stays Ltr regardless — there is nothing to descend for.
             if (element is BoardView)
             {
-                element.languageDirection = LanguageDirection.Ltr;
+                element.languageDirection = LanguageDirection.LTR;
                 return;
             }
             // Once an element is marked literal, all of its descendants stay left-to-right.
@@ -422,7 +422,7 @@ namespace SimpleBackgammon.Presentation
                           (element.GetFirstAncestorOfType<IntegerField>() != null ||
                            element.GetFirstAncestorOfType<SliderInt>() != null);
             bool controlRtl = rtl && !literal && !editor;
-            element.languageDirection = controlRtl ? LanguageDirection.Rtl : LanguageDirection.Ltr;
+            element.languageDirection = controlRtl ? LanguageDirection.RTL : LanguageDirection.LTR;
             if (element is TextElement text)
             {
                 text.style.unityTextGenerator = TextGeneratorType.Advanced;

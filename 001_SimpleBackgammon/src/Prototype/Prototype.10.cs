@@ -221,7 +221,7 @@ namespace SimpleBackgammon.Prototype
             /// state is dropped, and setting nextOnlinePoll to 0 makes the next poll run at once.
             /// </summary>
             internal void OnRoomCreated(Reply r) { owner.lobbyTab = 2; owner.onlineInvite = r.invite; owner.onlineRoom = r.roomId; owner.onlineWatching = false; owner.onlineState = null; UnityEngine.PlayerPrefs.SetString("sgb.online.room", owner.onlineRoom); UnityEngine.PlayerPrefs.Save(); owner.Close(); owner.ShowLobby(); owner.nextOnlinePoll = 0; }
-            internal void CopyInvite() { UnityEngine.GUIUtility.systemCopyBuffer = "https://backgammon.example/bg/#invite=" + owner.onlineInvite; }
+            internal void CopyInvite() { UnityEngine.GUIUtility.systemCopyBuffer = "https://callaza.example/bg/#invite=" + owner.onlineInvite; }
             internal void PeekInvite()
             {
                 InviteScope scope = new InviteScope { lobby = this, code = Protocol.Invitation(invite.value) };
@@ -275,7 +275,7 @@ namespace SimpleBackgammon.Prototype
             /// OfflineAgain may leave online mode still set, so the bot and new game are applied
             /// only once the game is offline.
             /// </summary>
-            internal void StartOffline() { owner.OfflineAgain(); if (!owner.OnlineMode) { owner.botSelect.index = pick; owner.NewGame(); } }
+            internal void StartOffline() { owner.OfflineAgain(); if (!owner.OnlineMode) { owner.botSelect.index = owner.VisibleBotChoices().IndexOf(pick); owner.NewGame(); } }
             internal void OnSearchCancelled(Reply a) { owner.onlineSearching = false; StartOffline(); }
         }
         private sealed class ChallengeScope
@@ -379,8 +379,9 @@ namespace SimpleBackgammon.Prototype
                 } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { UI.Label label = new UI.Label(); saved.Add(label); Prototype.FileError(label, e); }
             }
         }
+        private static class RecordingFile { internal static GameRecording FromJson(string text) => UnityEngine.JsonUtility.FromJson<GameRecording>(text) ?? throw new InvalidDataException("Die Datei enthält keine Aufzeichnung."); }
         private sealed class SavedFileScope { public string file; public Prototype.FileScope files; internal void Load() => files.Load(file); }
 
-        private sealed partial class bq { public UI.DropdownField picker; public Prototype nc; public System.Action onClose; public UI.VisualElement contents; internal void nd(UI.ChangeEvent<string> a) => nf(picker.index); internal void ne() { nc.Close(); if (onClose != null) onClose(); else nc.Refresh(); } }
+        private sealed partial class bq { public UI.DropdownField picker; public Prototype nc; public System.Action onClose; public UI.VisualElement contents; internal void nd(UI.ChangeEvent<string> a) => nc.ShowBotProfile(contents, picker, picker.index); internal void ne() { nc.Close(); if (onClose != null) onClose(); else nc.Refresh(); } }
     }
 }

@@ -233,7 +233,7 @@ namespace SimpleBackgammon.Prototype
                     // The code alone is shown when the file has no name; otherwise the name is
                     // followed by the code in parentheses.
                     row.Add(OnlineLabel(string.IsNullOrEmpty(captured.Data.name)?captured.Data.code:captured.Data.name+" ("+captured.Data.code+")"));
-                    Button(row,T("Laden"),()=>LoginWithToken(captured.Data.token));
+                    Button(row,T("Laden"),()=>SignInWithIdFile(captured,error));
                 }
             }
             else panel.Add(OnlineLabel(T("Keine Spieler-ID-Datei gefunden. Lege eine .sbgid-Datei in {0} ab und öffne diese Seite erneut.").Replace("{0}",OnlineAccess.IdFolder)));
@@ -249,7 +249,7 @@ namespace SimpleBackgammon.Prototype
                     var capturedAccount=account;
                     var row=new VisualElement(); row.style.flexDirection=FlexDirection.Row; row.style.alignItems=Align.Center; row.style.marginTop=6; panel.Add(row);
                     row.Add(OnlineLabel(string.IsNullOrEmpty(capturedAccount.name)?capturedAccount.code:capturedAccount.name));
-                    Button(row,T("Laden"),()=>LoginWithToken(capturedAccount.token));
+                    Button(row,T("Laden"),()=>SignInWithAccount(capturedAccount,error));
                 }
             }
             var divider=new VisualElement(); divider.style.height=1; divider.style.marginTop=14; divider.style.marginBottom=10; divider.style.backgroundColor=new Color(1,1,1,.15f); panel.Add(divider);
@@ -259,7 +259,7 @@ namespace SimpleBackgammon.Prototype
             var token=new TextField(O("secret")){isPasswordField=true,maxLength=64}; token.Q("unity-text-input")?.AddToClassList("sgb-literal-ltr"); manualFoldout.Add(token);
             // Surrounding whitespace is trimmed so a pasted key with a trailing newline still
             // matches.
-            Button(manualFoldout,O("signIn"),()=>LoginWithToken(token.value.Trim()));
+            Button(manualFoldout,O("signIn"),()=>SignInWithEnteredToken(token,error));
             panel.Add(error);
             Button(panel,T("Zurück"),ShowAccountChoice);
         }

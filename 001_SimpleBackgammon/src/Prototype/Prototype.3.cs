@@ -43,7 +43,7 @@ public sealed partial class Prototype : MonoBehaviour
 			IconButton(visualElement2, LobbyIcon("info"), T(labelKey), delegate
 			{
 				ShowRuleInfo(labelKey, infoKey);
-			}, small: true);
+			}, compact: true);
 			if (outToggles != null)
 			{
 				// If an id appears more than once, the last toggle built for it replaces the
@@ -118,7 +118,7 @@ public sealed partial class Prototype : MonoBehaviour
 			IconButton(visualElement2, LobbyIcon("info"), T(labelKey), delegate
 			{
 				ShowRuleInfo(labelKey, infoKey);
-			}, small: true);
+			}, compact: true);
 		}
 		VisualElement visualElement3 = new VisualElement();
 		visualElement3.style.flexDirection = FlexDirection.Row;

@@ -61,6 +61,7 @@ namespace SimpleBackgammon.Prototype
             Close();
             onlineLobbyVisible = true;
             var panel = Dialog("Simple Backgammon · " + O("profile.4"));
+            var lobby = new LobbyScope { owner = this };
             panel.AddToClassList("sgb-lobby");
             panel.style.maxWidth = 1200;
             panel.style.minHeight = Length.Percent(75);
@@ -97,21 +98,21 @@ namespace SimpleBackgammon.Prototype
                 identity.Add(controls);
                 var controlRow = new VisualElement { style = { flexDirection = FlexDirection.Row } };
                 controls.Add(controlRow);
-                IconButton(controlRow, LobbyIcon("gear"), O("lobby.15"), ShowPlayerSettings);
+                IconButton(controlRow, LobbyIcon("gear"), O("lobby.15"), lobby.OpenProfile);
                 var quit = LobbyIcon("cancel");
                 quit.tintColor = new Color(1, .34f, .28f);
                 IconButton(controlRow, quit, T("Beenden"), ConfirmQuit).style.marginLeft = 4;
                 // The bot settings button appears only on tab 1.
                 if (lobbyTab == 1)
                 {
-                    IconButton(controls, LobbyIcon("bots"), T("BOT-Einstellungen"), ShowBotSettings).style.marginTop = 4;
+                    IconButton(controls, LobbyIcon("bots"), T("BOT-Einstellungen"), lobby.OpenBotSettings).style.marginTop = 4;
                 }
             }
             var identityRow = new VisualElement { style = { flexDirection = FlexDirection.Row, flexWrap = Wrap.Wrap } };
             panel.Add(identityRow);
 
             // The leave button is hidden while the room is still waiting for an opponent.
-            if (onlineRoom is not null && onlineState?.waiting != true) Button(identityRow, O("lobby.17"), LeaveOnlineRoom);
+            if (onlineRoom is not null && onlineState?.waiting != true) Button(identityRow, O("lobby.17"), FinishOnlineRoom);
             lobbyMessage = OnlineLabel(onlineNotice ?? "");
             lobbyMessage.style.color = new Color(1, .35f, .3f);
             panel.Add(lobbyMessage);
@@ -176,19 +177,19 @@ namespace SimpleBackgammon.Prototype
             var ruleToggles = new Dictionary<string, Toggle>();
             AddMatchRuleRow(create, ruleToggles, RulePreference, SaveRulePreference);
             string createLabel = onlineRoom is not null ? O("leaveFirst") : onlineSearching ? O("lobby.29") : O("lobby.6");
-            var openLink = IconButton(createRow, LobbyIcon("open-link"), createLabel, CreateRoom);
+            var openLink = IconButton(createRow, LobbyIcon("open-link"), createLabel, lobby.CreateRoom);
             // Creating a room is blocked while in a room or while searching; the label shows which
             // of the two applies.
             openLink.SetEnabled(onlineRoom is null && !onlineSearching);
             // The invite copy button appears only when the invite is a valid hex value of length
             // 48.
-            if (Protocol.Hex(onlineInvite, 48)) Button(create, "Einladungslink kopieren", () => GUIUtility.systemCopyBuffer = Invite());
+            if (Protocol.Hex(onlineInvite, 48)) Button(create, "Einladungslink kopieren", lobby.CopyInvite);
             var join = new Foldout { text = O("lobby.7"), value = false };
             lobbyTools.Add(join);
             var invite = new TextField(O("lobby.8"));
             invite.Q("unity-text-input")?.AddToClassList("sgb-literal-ltr");
             join.Add(invite);
-            Button(join, O("lobby.9"), () => JoinInvite(true)).SetEnabled(onlineRoom is null);
+            Button(join, O("lobby.9"), lobby.PeekInvite).SetEnabled(onlineRoom is null);
             var random = new Foldout { text = O("lobby.10"), value = false };
             lobbyTools.Add(random);
             var opponent = new TextField(O("lobby.11")) { maxLength = 64 };
@@ -196,8 +197,9 @@ namespace SimpleBackgammon.Prototype
             random.Add(opponent);
             var findRuleToggles = new Dictionary<string, Toggle>();
             AddMatchRuleRow(random, findRuleToggles, RulePreference, SaveRulePreference);
-            Button(random, O("lobby.12"), FindOpponent).SetEnabled(onlineRoom is null && !onlineSearching);
-            if (onlineSearching) Button(random, O("lobby.13"), CancelSearch);
+            lobby.target = target; lobby.privacy = privacy; lobby.ruleToggles = ruleToggles; lobby.invite = invite; lobby.opponent = opponent; lobby.findRuleToggles = findRuleToggles;
+            Button(random, O("lobby.12"), lobby.FindMatch).SetEnabled(onlineRoom is null && !onlineSearching);
+            if (onlineSearching) Button(random, O("lobby.13"), lobby.CancelSearch);
             RenderLobbyLists();
             Refresh();
             // Resetting the poll after rendering makes the lists refresh straight away.

@@ -284,7 +284,7 @@ namespace SimpleBackgammon.Prototype
                             // Invited rooms are joined through the private request, all others
                             // through the public one.
                             Action join = () => SendOnline(room.invited ? "joinPrivate" : "joinPublic",
-                                Fields("roomId", room.id), r => OpenOnlineRoom(r.roomId));
+                                Fields("roomId", room.id), r => OpenOnlineRoom(r.roomId, false));
                             // Rooms with any special rule show the rules for confirmation first;
                             // plain rooms are joined straight away.
                             if (room.jacoby || room.holland || room.beavers)
@@ -299,7 +299,7 @@ namespace SimpleBackgammon.Prototype
                     }
                     else if (room.own)
                     {
-                        Button(action, O("lobby.21"), () => OpenOnlineRoom(room.id));
+                        Button(action, O("lobby.21"), () => OpenOnlineRoom(room.id, false));
                     }
                     else if (!room.@private)
                     {
@@ -459,6 +459,7 @@ namespace SimpleBackgammon.Prototype
             PlayerCell(heading, "", "sgb-bot-action");
             foreach (int pick in VisibleBotChoices())
             {
+                var botPick = new BotPickScope { pick = pick, owner = this };
                 var row = new VisualElement();
                 row.AddToClassList("sgb-player-row");
                 if (pick == selectedBot)
@@ -478,9 +479,9 @@ namespace SimpleBackgammon.Prototype
                 // Pick 0 has no settings button.
                 if (pick > 0)
                 {
-                    IconButton(action, LobbyIcon("gear"), T("BOT-Einstellungen ansehen") + ": " + names[pick], () => ShowBotSelection(pick));
+                    IconButton(action, LobbyIcon("gear"), T("BOT-Einstellungen ansehen") + ": " + names[pick], botPick.OpenBotSettings);
                 }
-                IconButton(action, LobbyIcon("open-link"), T("Spiel starten") + ": " + names[pick], () => StartLocalMatch(pick)).SetEnabled(onlineRoom == null);
+                IconButton(action, LobbyIcon("open-link"), T("Spiel starten") + ": " + names[pick], botPick.Play).SetEnabled(onlineRoom == null);
             }
             lobbyLists.schedule.Execute(() => UiDirection.Apply(lobbyLists, UiText.RightToLeft));
         }

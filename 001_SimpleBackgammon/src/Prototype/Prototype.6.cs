@@ -29,6 +29,10 @@ namespace SimpleBackgammon.Prototype{public sealed partial class Prototype:MonoB
   Button(layout,"Speichern",()=>{SaveOnlineRecording();FinishOnlineRoom();});
   Button(layout,"Nicht speichern",FinishOnlineRoom);
  }
+ void SaveOnlineRecording(){
+  try{SaveRecording("Online "+DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss",CultureInfo.InvariantCulture),ExportRecording());}
+  catch(Exception error)when(error is IOException||error is UnauthorizedAccessException){Debug.LogWarning("Recording could not be saved: "+error.Message);}
+ }
  void EndOnlineDialog(){
   if(modal!=null||onlineBusy)return;
   if(onlineWatching){SendOnline("unwatch",Fields("roomId",onlineRoom),_=>ForgetOnlineRoom(),false);return;}
@@ -151,7 +155,7 @@ namespace SimpleBackgammon.Prototype{public sealed partial class Prototype:MonoB
   string url=Application.absoluteURL;
   // Each launch URL is handled once; URLs without .sbgid continue the normal start.
   if(string.IsNullOrEmpty(url)||url==handledImportUrl||url.IndexOf(".sbgid",StringComparison.OrdinalIgnoreCase)<0){continueNormalFlow();return;}
-  handledImportUrl=url;StartCoroutine(LoadIdFileImport(url,continueNormalFlow));
+  handledImportUrl=url;StartCoroutine(ImportIdFileForSignIn(url,continueNormalFlow));
  }
  void ShowIdFileImportConfirm(OnlineAccess.IdFilePayload payload,Action continueNormalFlow){
   Close();VisualElement layout=Dialog(T("Spieler-ID-Datei gefunden"));modalCloseAction=null;
@@ -191,7 +195,7 @@ namespace SimpleBackgammon.Prototype{public sealed partial class Prototype:MonoB
   create.Add(score);score.RegisterValueChangedCallback(v=>{
    // The target score is kept within 1 to 99, and the field is rewritten only when clamping
    // changed it, avoiding a callback loop.
-   int value=Clamp(v.newValue,1,99);SaveSetting("sgb.play.target",value);
+   int value=Mathf.Clamp(v.newValue,1,99);SavePreferredTarget(value);
    if(value!=v.newValue)score.value=value;
   });
   Dictionary<string,Toggle> ruleToggles=new Dictionary<string,Toggle>();

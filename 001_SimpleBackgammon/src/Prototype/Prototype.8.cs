@@ -147,7 +147,7 @@ namespace SimpleBackgammon.Prototype {
             if(o.Kind==OfferKind.Double&&match.CanBeaver(responder))Button(card,o.Chain==0?T("Beaver"):T("Raccoon"),()=>{Close();Change(match.Beaver(responder));OfferReply();});
             // Capture the escalation case before Answer clears the pending offer. It applies only
             // to a bot resignation below level 3 that was declined.
-            Button(card,o.Kind==OfferKind.Double?"Ablehnen – Runde abgeben":"Ablehnen – weiterspielen",()=>{Close();bool escalation=!OnlineMode&&UseBot&&o.Kind==OfferKind.Resign&&o.From==-1&&o.Level<3;Change(match.Answer(responder,false));if(escalation)StartResignEscalation(o.Level);});
+            Button(card,o.Kind==OfferKind.Double?"Ablehnen – Runde abgeben":"Ablehnen – weiterspielen",()=>{Close();bool escalation=!OnlineMode&&UseBot&&o.Kind==OfferKind.Resignation&&o.From==-1&&o.Level<3;Change(match.Answer(responder,false));if(escalation)StartResignEscalation(o.Level);});
         }
         void OnDisable()
         {
@@ -205,7 +205,7 @@ namespace SimpleBackgammon.Prototype {
             // offer, an offer beats an answer, and so on. A move is only described when none of
             // the earlier state changes apply.
             if(after.Round>before.Round)text=T("Runde")+" "+after.Round;
-            else if(after.Pending!=null&&after.HasPending&&!before.HasPending)text=Side(after.Pending.From)+(after.Pending.Kind==OfferKind.Resign?" · "+T("Aufgabe anbieten")+": "+Level(after.Pending.Level):" · "+T("Verdopplung anbieten")+" ×"+after.Cube*2);
+            else if(after.Pending!=null&&after.HasPending&&!before.HasPending)text=Side(after.Pending.From)+((OfferKind)after.Pending.Kind==OfferKind.Resignation?" · "+T("Aufgabe anbieten")+": "+Level(after.Pending.Level):" · "+T("Verdopplung anbieten")+" ×"+after.Cube*2);
             else if(before.HasPending&&!after.HasPending)text=after.Cube>before.Cube?T("Annehmen")+" · "+T("Doppler")+" ×"+after.Cube:neu.Winner!=0?T("Runde beendet"):T("Ablehnen");
             else if(neu.Turn!=alter.Turn)text=Side(neu.Turn)+T(" ist am Zug");
             else if(!alter.Rolled&&neu.Rolled)text=Side(neu.Turn)+" · "+T("Würfel")+" "+string.Join(" / ",neu.Roll);

@@ -217,6 +217,11 @@ namespace SimpleBackgammon.Prototype
                 Cursor=replaying?replayCursor:journal.Count-1,Frames=journal.ToArray()
             };
         }
+        string SaveRecording(string name,GameRecording recording)
+        {
+            Directory.CreateDirectory(ArchiveFolder);var file=Path.Combine(ArchiveFolder,name.Trim()+".sgb.json");
+            File.WriteAllText(file,JsonUtility.ToJson(recording,true),System.Text.Encoding.UTF8);return file;
+        }
         void Archive()
         {
             if(OnlineMode)
@@ -233,6 +238,7 @@ namespace SimpleBackgammon.Prototype
             var path=new TextField(T("Dateipfad") + " (.sgb.json)");path.Q("unity-text-input")?.AddToClassList("sgb-literal-ltr");
             d.Add(name);
             var status=new Label{enableRichText=false};status.style.whiteSpace=WhiteSpace.Normal;d.Add(status);
+            var files=new FileScope{owner=this,name=name,statusText=status,loadPath=path,saved=saved};
             Button(d,"Aufzeichnung speichern",()=>
             {
                 try
@@ -242,7 +248,7 @@ namespace SimpleBackgammon.Prototype
                     status.text="✓ "+T("Gespeichert")+": "+Path.GetFileName(file);
                 }catch(Exception error){FileError(status,error);}
                 // The list of saved files is rebuilt after every attempt, including a failed one.
-                saved.Clear();RefreshArchive(saved,path);
+                files.ListSaved();
             });
             d.Add(path);
             Button(d,"Datei laden – Wiedergabe öffnen",()=>
@@ -261,7 +267,7 @@ namespace SimpleBackgammon.Prototype
                 try{var loaded=RecordingFile.FromJson(File.ReadAllText(file));loaded.Validate();EnterReplay(loaded);status.text="✓ "+T("Datei geladen, öffnet im Wiedergabemodus.");}
                 catch(Exception error){FileError(status,error);}
             });
-            Button(d,T("Speicherordner")+" · "+T("Öffnen"),()=>{try{OpenFolder(ArchiveFolder);status.text=T("Öffnen");}catch(Exception error){FileError(status,error);}});
+            Button(d,T("Speicherordner")+" · "+T("Öffnen"),()=>{try{files.OpenFolder();status.text=T("Öffnen");}catch(Exception error){FileError(status,error);}});
             Button(d,T("Dateipfad")+" · "+T("Kopieren"),()=>
             {
                 var file=path.value?.Trim();
@@ -281,7 +287,7 @@ namespace SimpleBackgammon.Prototype
                 if(replaying){ReturnLive();return;}
                 EnterReplay(ExportRecording());
             });
-            d.Add(saved);RefreshArchive(saved,path);
+            d.Add(saved);files.ListSaved();
             var folderLabel=new Label(T("Speicherordner")+": "+ArchiveFolder);folderLabel.enableRichText=false;
             folderLabel.style.whiteSpace=WhiteSpace.Normal;d.Add(folderLabel);
             Button(d,"Schließen",Close);

@@ -24,7 +24,7 @@ namespace SimpleBackgammon.Prototype
         readonly List<Sprite> countrySprites=new List<Sprite>();
         readonly List<Texture2D> avatarTextures=new List<Texture2D>();
         bool accessSaved=true;
-        [SerializeField] string onlineEndpoint="https://backgammon-server.example/bg/server/api.php";
+        [SerializeField] string onlineEndpoint="https://bgserver.example/bg/server/api.php";
         string handledImportUrl="";
         List<Move> legal=new List<Move>();
         int selected=-2;

@@ -232,7 +232,7 @@ namespace SimpleBackgammon.Prototype
                 if (match.Pending.From == 1 && Time.unscaledTime >= nextBotAction)
                 {
                     var accept = Bot.AcceptOffer(match); var kind = match.Pending.Kind; BotChange(match.Answer(-1, accept));
-                    Notice("BOT · " + T(accept ? "Annehmen" : "Ablehnen") + (kind == OfferKind.ResignationLevel && !accept ? " · " + T("Aufgabestufe") : ""));
+                    Notice("BOT · " + T(accept ? "Annehmen" : "Ablehnen") + (kind == OfferKind.Resignation && !accept ? " · " + T("Aufgabestufe") : ""));
                 }
                 return;
             }
@@ -317,8 +317,8 @@ namespace SimpleBackgammon.Prototype
                 Mathf.Clamp(initialIndex ?? Math.Max(0, selectedBot - 1), 0, all.Count - 1));
             dialog.Add(picker); FixPopupHover(picker);
             var contents = new VisualElement(); dialog.Add(contents);
-            picker.RegisterValueChangedCallback(_ => ShowBotProfile(contents, picker.index));
-            ShowBotProfile(contents, picker.index);
+            picker.RegisterValueChangedCallback(_ => ShowBotProfile(contents, picker, picker.index));
+            ShowBotProfile(contents, picker, picker.index);
             Button(dialog, "Schließen", () => { Close(); onClose?.Invoke(); });
         }
         void AddDirectoryAvatar(VisualElement row, Profile profile)

@@ -28,6 +28,7 @@ namespace SimpleBackgammon.Prototype
             // This flag decides between the edit view and the first-sign-in view throughout the
             // profile tab.
             bool existing = onlineAuthenticated && onlineProfile != null;
+            var profileScope = new ProfileScope { owner = this, existing = existing };
             Label dialogTitle = p.Q<Label>(null, "sgb-window-title");
             VisualElement profileIdentity = null;
             if (dialogTitle != null)
@@ -116,10 +117,10 @@ namespace SimpleBackgammon.Prototype
                     colorPlayable.Add(whiteLabel);
                     Toggle whiteRoll = new Toggle(T("Automatisch würfeln")) { value = autoRollWhite };
                     colorPlayable.Add(whiteRoll);
-                    whiteRoll.RegisterValueChangedCallback(e => SaveAutoRollWhite(e.newValue));
+                    whiteRoll.RegisterValueChangedCallback(profileScope.OnAutoRollWhiteChanged);
                     Toggle whiteBear = new Toggle(T("Automatisch raussetzen")) { value = autoBearOffWhite };
                     colorPlayable.Add(whiteBear);
-                    whiteBear.RegisterValueChangedCallback(e => SaveAutoBearOffWhite(e.newValue));
+                    whiteBear.RegisterValueChangedCallback(profileScope.OnAutoBearOffWhiteChanged);
                     // Without a bot, both colours are played locally, so Black gets its own pair
                     // of toggles.
                     if (!UseBot)
@@ -129,10 +130,10 @@ namespace SimpleBackgammon.Prototype
                         colorPlayable.Add(blackLabel);
                         Toggle blackRoll = new Toggle(T("Automatisch würfeln")) { value = autoRollBlack };
                         colorPlayable.Add(blackRoll);
-                        blackRoll.RegisterValueChangedCallback(e => SaveAutoRollBlack(e.newValue));
+                        blackRoll.RegisterValueChangedCallback(profileScope.OnAutoRollBlackChanged);
                         Toggle blackBear = new Toggle(T("Automatisch raussetzen")) { value = autoBearOffBlack };
                         colorPlayable.Add(blackBear);
-                        blackBear.RegisterValueChangedCallback(e => SaveAutoBearOffBlack(e.newValue));
+                        blackBear.RegisterValueChangedCallback(profileScope.OnAutoBearOffBlackChanged);
                     }
                 }
             }
@@ -148,10 +149,10 @@ namespace SimpleBackgammon.Prototype
                 // Each display toggle saves the complete set of display settings. The toggled
                 // value is new and every other argument is the current field, so both toggles must
                 // pass the same argument order.
-                pipPreference.RegisterValueChangedCallback(value => SaveDisplaySettings(value.newValue, showChance, selectedBoardStyle, theme, UserUiScale));
+                pipPreference.RegisterValueChangedCallback(profileScope.OnShowPipChanged);
                 Toggle chancePreference = new Toggle(T("Chance anzeigen")) { value = showChance };
                 displayPreferences.Add(chancePreference);
-                chancePreference.RegisterValueChangedCallback(value => SaveDisplaySettings(showPip, value.newValue, selectedBoardStyle, theme, UserUiScale));
+                chancePreference.RegisterValueChangedCallback(profileScope.OnShowChanceChanged);
                 Label boardLayout = OnlineLabel(T("Board-Layout"));
                 boardLayout.AddToClassList("sgb-create-label");
                 boardLayout.style.marginTop = 0;
@@ -171,13 +172,13 @@ namespace SimpleBackgammon.Prototype
                 themes.style.width = 140;
                 displayPreferences.Add(themes);
                 FixPopupHover(themes);
+                var appearance = new AppearanceScope { themes = themes, profile = profileScope };
                 themes.RegisterValueChangedCallback(value =>
                 {
                     // The theme is stored by its index in themeKeys, not by its translated text.
                     // The window appearance is then reapplied at once so the new colours show
                     // without reopening.
-                    SaveDisplaySettings(showPip, showChance, selectedBoardStyle, themes.index, UserUiScale, false);
-                    ApplyWindowAppearance();
+                    appearance.OnThemeChanged(value);
                 });
                 VisualElement uiScaleContainer = new VisualElement();
                 uiScaleContainer.AddToClassList("sgb-create-row");
@@ -187,16 +188,17 @@ namespace SimpleBackgammon.Prototype
                 Label uiScaleLabel = OnlineLabel(T("UI-Größe"));
                 uiScaleLabel.AddToClassList("sgb-create-label");
                 uiScaleContainer.Add(uiScaleLabel);
-                Button uiScaleDecrease = GlyphButton(uiScaleContainer, "−", T("Kleiner"));
+                Button uiScaleDecrease = GlyphButton(uiScaleContainer, "−", T("Kleiner"), null);
                 Label scaleValue = OnlineLabel(Mathf.RoundToInt(UserUiScale * 100f) + "%");
                 scaleValue.style.marginLeft = 8;
                 scaleValue.style.marginRight = 8;
                 uiScaleContainer.Add(scaleValue);
-                Button uiScaleIncrease = GlyphButton(uiScaleContainer, "+", T("Größer"));
+                appearance.scaleValue = scaleValue;
+                Button uiScaleIncrease = GlyphButton(uiScaleContainer, "+", T("Größer"), null);
                 // The label is re-read from UserUiScale after the change, so it shows the scale
                 // actually applied. For example, a scale of 1.05 shows "105%".
-                uiScaleDecrease.clicked += () => { AdjustUiScale(-0.05f); scaleValue.text = Mathf.RoundToInt(UserUiScale * 100f) + "%"; };
-                uiScaleIncrease.clicked += () => { AdjustUiScale(0.05f); scaleValue.text = Mathf.RoundToInt(UserUiScale * 100f) + "%"; };
+                uiScaleDecrease.clicked += appearance.DecreaseScale;
+                uiScaleIncrease.clicked += appearance.IncreaseScale;
                 AttachTooltip(uiScaleDecrease, T("Vergrößert oder verkleinert alle Tasten, Texte und Symbole - für den Fall, dass die automatische Anpassung an dein Gerät nicht optimal passt."));
             }
             else if (profileTab == 3)
@@ -244,12 +246,12 @@ namespace SimpleBackgammon.Prototype
                     codeValueRow.style.alignItems = Align.Center;
                     codeRow.Add(codeValueRow);
                     codeValueRow.Add(OnlineLabel(onlineProfile.code));
-                    IconButton(codeValueRow, LobbyIcon("copy"), O("profile.1"), CopyProfileCode, true);
+                    IconButton(codeValueRow, LobbyIcon("copy"), O("profile.1"), profileScope.CopyPlayerCode, true);
                     bool idVisible = onlineProfile.idVisible;
                     // idVisible is captured when the dialog is built, so the button always
                     // requests the opposite of the state shown. The dialog has to be rebuilt for
                     // the label to follow.
-                    VisualElement visibility = IconButton(codeValueRow, LobbyIcon("eye"), idVisible ? T("Spieler-Code wieder verbergen") : T("Spieler-Code für alle sichtbar machen"), () => ChangeIdVisibility(!idVisible), true);
+                    VisualElement visibility = IconButton(codeValueRow, LobbyIcon("eye"), idVisible ? T("Spieler-Code wieder verbergen") : T("Spieler-Code für alle sichtbar machen"), new IdVisibilityScope { idVisible = idVisible, profile = profileScope }.ToggleIdVisibility, true);
                     // While an online request is running, the visibility button is disabled so a
                     // second change cannot be sent.
                     visibility.SetEnabled(!onlineBusy);
@@ -279,6 +281,7 @@ namespace SimpleBackgammon.Prototype
                 dialect.style.display = dialectShown ? DisplayStyle.Flex : DisplayStyle.None;
                 localeContainer.Add(dialect);
                 FixPopupHover(dialect);
+                profileScope.language = language; profileScope.topCodes = topCodes; profileScope.name = name; profileScope.dialect = dialect; profileScope.dialectCodes = dialectCodes;
                 language.RegisterValueChangedCallback(value =>
                 {
                     // index can be -1 when nothing is selected; Math.Max falls back to the first
@@ -288,11 +291,11 @@ namespace SimpleBackgammon.Prototype
                     dialect.style.display = german ? DisplayStyle.Flex : DisplayStyle.None;
                     // Choosing German applies the dialect currently selected, not plain "de". Any
                     // other language hides the dialect list and is applied directly.
-                    SwitchLocale(german ? dialectCodes[Math.Max(0, dialect.index)] : code);
+                    if (german) profileScope.OnDialectChanged(value); else profileScope.OnLanguageChanged(value);
                 });
                 dialect.RegisterValueChangedCallback(value =>
                 {
-                    SwitchLocale(dialectCodes[Math.Max(0, dialect.index)]);
+                    profileScope.OnDialectChanged(value);
                 });
                 LanguageFallback(p);
                 // A new profile has no stored avatar, so the current choice is always treated as
@@ -326,7 +329,7 @@ namespace SimpleBackgammon.Prototype
                 avatarSelectionImage.style.width = 40;
                 avatarSelectionImage.style.height = 40;
                 avatarFrame.Add(avatarSelectionImage);
-                IconButton(localeContainer, LobbyIcon("pencil"), O("lobby.31"), ShowAvatarChooser, true);
+                IconButton(localeContainer, LobbyIcon("pencil"), O("lobby.31"), profileScope.ShowAvatars, true);
                 // onlineNotice is shown here on every rebuild. A null notice gives an empty label
                 // that still holds the spot for later messages.
                 profileMessage = OnlineLabel(onlineNotice ?? "");
@@ -348,7 +351,7 @@ namespace SimpleBackgammon.Prototype
                     // The confirm button is hidden for a new profile while a room is open. An
                     // existing profile can always be saved. Name, language and dialect are read
                     // when clicked, not when built.
-                    if (onlineRoom == null || existing) IconButton(profileIdentity, LobbyIcon("check"), existing ? O("profile.2") : O("account.8"), () => ApplyProfile(name.value, language.value, dialect.value, existing), true);
+                    if (onlineRoom == null || existing) IconButton(profileIdentity, LobbyIcon("check"), existing ? O("profile.2") : O("account.8"), profileScope.SaveProfile, true);
                     IconButton(profileIdentity, LobbyIcon("cancel"), "Schließen", CloseSettings, true);
                 }
                 // Weitere lokal gespeicherte Konten: Wechsel ohne vorheriges Abmelden vom aktuellen Konto.
@@ -364,6 +367,7 @@ namespace SimpleBackgammon.Prototype
                     foreach (OnlineAccess.AccountEntry account in others)
                     {
                         OnlineAccess.AccountEntry entry = account;
+                        var accountScope = new AccountScope { account = entry, profile = profileScope };
                         VisualElement row = new VisualElement();
                         row.style.flexDirection = FlexDirection.Row;
                         row.style.alignItems = Align.Center;
@@ -384,8 +388,8 @@ namespace SimpleBackgammon.Prototype
                             accountCode.style.marginTop = -4;
                             accountText.Add(accountCode);
                         }
-                        IconButton(row, LobbyIcon("players"), T("Zu diesem Konto wechseln"), () => SwitchToAccount(entry.token), true);
-                        IconButton(row, LobbyIcon("cancel"), T("Konto aus der Liste entfernen"), () => RemoveAccount(entry), true);
+                        IconButton(row, LobbyIcon("players"), T("Zu diesem Konto wechseln"), accountScope.SignIn, true);
+                        IconButton(row, LobbyIcon("cancel"), T("Konto aus der Liste entfernen"), accountScope.Remove, true);
                     }
                     // With the current account plus 4 others, the limit of 5 is reached, so the
                     // buttons for adding another account are hidden.
@@ -420,8 +424,8 @@ namespace SimpleBackgammon.Prototype
                     // right-to-left languages.
                     tokenField.Q("unity-text-input")?.AddToClassList("sgb-literal-ltr");
                     tokenRow.Add(tokenField);
-                    IconButton(tokenRow, LobbyIcon("copy"), O("profile.1"), () => CopyTextToClipboard(accessToken), true);
-                    IconButton(tokenRow, LobbyIcon("check"), O("profile.7"), VerifyOwnAccount, true);
+                    IconButton(tokenRow, LobbyIcon("copy"), O("profile.1"), profileScope.CopyAccessToken, true);
+                    IconButton(tokenRow, LobbyIcon("check"), O("profile.7"), profileScope.SaveIdFile, true);
                 }
                 else
                 {
@@ -429,7 +433,7 @@ namespace SimpleBackgammon.Prototype
                     token.Q("unity-text-input")?.AddToClassList("sgb-literal-ltr");
                     secretFoldout.Add(token);
                     // The token is read when the button is clicked, not when the dialog is built.
-                    Button(secretFoldout, O("signIn"), () => LoginWithToken(token.value));
+                    Button(secretFoldout, O("signIn"), new TokenScope { token = token, profile = profileScope }.SignIn);
                 }
             }
         }
