@@ -138,6 +138,7 @@ namespace UnityEngine
         {
             var parts = (line ?? "").Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return "";
+            if (numbered.Count == 0) Show();
             VisualElement Numbered(int at) => int.TryParse(parts.ElementAtOrDefault(at), out var n) && n >= 1 && n <= numbered.Count ? numbered[n - 1] : null;
             switch (parts[0])
             {
@@ -146,6 +147,7 @@ namespace UnityEngine
                     {
                         var e = Numbered(1);
                         if (e == null) return "no element " + parts.ElementAtOrDefault(1) + "\n";
+                        if (e.Root.document == null) return "the screen changed: show it again\n";
                         if (!e.enabledInHierarchy) return "disabled\n";
                         Guard(() =>
                         {
@@ -160,6 +162,7 @@ namespace UnityEngine
                     {
                         var e = Numbered(1);
                         var text = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? "";
+                        if (e?.Root.document == null) return "the screen changed: show it again\n";
                         if (e is BaseField<string> s) Guard(() => s.Enter(text));
                         else if (e is BaseField<int> i) Guard(() => i.Enter(text));
                         else if (e is BaseField<bool> b) Guard(() => b.Enter(text));

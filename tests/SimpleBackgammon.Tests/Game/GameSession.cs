@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using SimpleBackgammon.Core;
+using Match = SimpleBackgammon.Core.Match;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -30,11 +33,62 @@ public sealed class GameSession : IDisposable
         if (start) Start();
     }
 
+    SimpleBackgammon.Prototype.Prototype game;
+
     public void Start()
     {
         Player.Reset();
-        new GameObject("Simple Backgammon").AddComponent<SimpleBackgammon.Prototype.Prototype>();
+        game = new GameObject("Simple Backgammon").AddComponent<SimpleBackgammon.Prototype.Prototype>();
         Player.Step(2);
+    }
+
+    /// <summary>Declines the online onboarding and picks the opponent, as a new offline player does.</summary>
+    public GameSession Offline(string opponent = "2 lokale Spieler")
+    {
+        Click("Abbrechen");
+        Set("{2 lokale Spieler", opponent);
+        return this;
+    }
+
+    /// <summary>The game's match, read only to choose legal input; results are checked on the screen.</summary>
+    public Match Match => (Match)typeof(SimpleBackgammon.Prototype.Prototype).GetField("match", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+
+    // Board space positions as BoardView draws them (offline, not mirrored).
+    static float PointX(int i) { int p = i < 12 ? 11 - i : i - 12; return 30 + p * 68 + (p >= 6 ? 40 : 0) + 34; }
+    public void TapChecker(int point)
+    {
+        if (point == Move.Bar) { Tap(458, Match.Board.Turn == 1 ? 218 : 434); return; }
+        int count = Math.Abs(Match.Board.Points[point]);
+        float spacing = count <= 1 ? 0 : Math.Min(42, 170f / (count - 1));
+        Tap(PointX(point), point < 12 ? 96 + (count - 1) * spacing : 572 - (count - 1) * spacing);
+    }
+    public void TapPoint(int point) { if (point == Move.Off) Tap(936, 300); else Tap(PointX(point), point < 12 ? 178 : 490); }
+    public void TapDie(int slot) => Tap((Match.Board.Turn == 1 ? 234 : 682) - 62 + slot * 62 + 26, 328);
+    public void QuickMove(int point) { TapChecker(point); TapChecker(point); }
+
+    /// <summary>Writes a recording of one position and opens it from the archive dialog by its path.</summary>
+    public string Recording(Board board, int selection = 0, int rolls = 0, int target = 5, string name = "position")
+    {
+        var data = SimpleBackgammon.Core.Match.Start(target).Export();
+        data.Board = board;
+        var recording = new GameRecording
+        {
+            Frames = [new RecordingFrame { Event = "Test", Utc = DateTime.UtcNow.ToString("O"), Match = data,
+                Bot = new BotStateData { Selection = selection, Round = 1, Rolls = rolls, Profiles = [new BotProfile(), new BotProfile(), new BotProfile()] } }]
+        };
+        var file = Path.Combine(Folder, name + ".sgb.json");
+        File.WriteAllText(file, JsonUtility.ToJson(recording));
+        return file;
+    }
+
+    /// <summary>Loads a recording by its typed path and continues play from it.</summary>
+    public void PlayFrom(string file)
+    {
+        Click("⇅");
+        Set("Dateipfad (.sgb.json)", file);
+        Click("Datei laden");
+        Click("Ab hier weiterspielen");
+        Click("Hier weiterspielen");
     }
 
     public string Screen => Player.Command("show");
