@@ -109,12 +109,14 @@ public sealed class GameSession : IDisposable
     public void Escape() { Player.Command("key escape"); Player.Step(2); }
 
     /// <summary>Runs frames, moving the clock on by the given step each frame, until the screen shows the text.</summary>
-    public void WaitFor(string text, double seconds = 20, double step = .05)
+    public void WaitFor(string text, double seconds = 20, double step = .05) => WaitUntil(() => Shows(text), "\"" + text + "\"", seconds, step);
+
+    public void WaitUntil(Func<bool> done, string what = "the game", double seconds = 20, double step = .05)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!Shows(text))
+        while (!done())
         {
-            Assert.True(DateTime.UtcNow < end, "timed out waiting for \"" + text + "\":\n" + Screen);
+            Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what + ":\n" + Screen);
             Player.Advance(step); Player.Step(); System.Threading.Thread.Sleep(5);
         }
     }
