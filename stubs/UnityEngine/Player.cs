@@ -247,8 +247,8 @@ namespace UnityEngine
                     var line = new StringBuilder(new string(' ', depth * 2));
                     if (input) { numbered.Add(e); line.Append('[').Append(numbered.Count).Append("] "); }
                     // A clickable element without controls inside shows its inner texts on its line.
-                    bool collapse = input && text == null && !e.Descendants().Any(TakesInput);
-                    if (collapse) text = string.Join(" ", new[] { e.tooltip }.Concat(e.Descendants().Where(d => !Hidden(d)).Select(Text)).Where(t => !string.IsNullOrEmpty(t)));
+                    bool collapse = input && string.IsNullOrEmpty(text) && !e.Descendants().Any(TakesInput);
+                    if (collapse) text = string.Join(" ", new[] { e is Button ? null : e.tooltip }.Concat(e.Descendants().Where(d => !Hidden(d)).Select(Text)).Where(t => !string.IsNullOrEmpty(t)));
                     line.Append(text);
                     if (!e.enabledInHierarchy) line.Append(" (disabled)");
                     s.AppendLine(line.ToString());

@@ -98,7 +98,10 @@ public sealed class GameSession : IDisposable
     /// <summary>The number `show` gives the first input element whose line contains the text.</summary>
     public int Number(string text, int skip = 0)
     {
-        var lines = Screen.Split('\n').Select(l => Regex.Match(l, @"^\s*\[(\d+)\] (.*)$")).Where(m => m.Success && m.Groups[2].Value.Contains(text)).ToList();
+        var inputs = Screen.Split('\n').Select(l => Regex.Match(l, @"^\s*\[(\d+)\] (.*)$")).Where(m => m.Success).ToList();
+        // A line that is exactly the text wins over lines that contain it.
+        var lines = inputs.Where(m => m.Groups[2].Value == text).ToList();
+        if (lines.Count <= skip) lines = inputs.Where(m => m.Groups[2].Value.Contains(text)).ToList();
         Assert.True(lines.Count > skip, "no input element shows \"" + text + "\":\n" + Screen);
         return int.Parse(lines[skip].Groups[1].Value);
     }
