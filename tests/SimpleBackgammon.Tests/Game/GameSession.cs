@@ -93,6 +93,8 @@ public sealed class GameSession : IDisposable
 
     public string Screen => Player.Command("show");
 
+    public UnityEngine.UIElements.VisualElement Root => game.GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement;
+
     public bool Shows(string text) => Screen.Contains(text);
 
     /// <summary>The number `show` gives the first input element whose line contains the text.</summary>
