@@ -163,6 +163,7 @@ namespace UnityEngine
                         var e = Numbered(1);
                         var text = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? "";
                         if (e?.Root.document == null) return "the screen changed: show it again\n";
+                        if (!e.enabledInHierarchy) return "disabled\n";
                         if (e is BaseField<string> s) Guard(() => s.Enter(text));
                         else if (e is BaseField<int> i) Guard(() => i.Enter(text));
                         else if (e is BaseField<bool> b) Guard(() => b.Enter(text));

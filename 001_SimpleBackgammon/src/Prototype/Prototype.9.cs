@@ -150,10 +150,9 @@ namespace SimpleBackgammon.Prototype
             updatingBotChoices=true;
             try
             {
-                botSelect.choices=BotNames();
-                // selectedBot is used directly as an index into the rebuilt choice list, so it
-                // must stay within BotNames().
-                botSelect.SetValueWithoutNotify(botSelect.choices[selectedBot]);
+                botSelect.choices=VisibleBotNames();
+                // The list holds the visible choices only, as the change handler maps them back.
+                botSelect.SetValueWithoutNotify(botSelect.choices[Math.Max(0,VisibleBotChoices().IndexOf(selectedBot))]);
             }finally { updatingBotChoices=false; }
         }
         void StepTo(int step)

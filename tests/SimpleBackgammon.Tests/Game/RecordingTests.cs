@@ -46,6 +46,8 @@ public class RecordingTests
         game.Click("Hier weiterspielen");
         Assert.Equal("167 167", TwoPlayerTests.Pips(game));
         Assert.False(game.Match.Board.Rolled);
+        // The opponent choice lists the visible choices only, as before the replay.
+        Assert.DoesNotContain("Eigener BOT", game.Screen);
         Assert.Empty(Player.Errors);
     }
 
