@@ -24,7 +24,7 @@ public sealed class GameSession : IDisposable
 
     public GameSession(string screen = null, string webHosts = null, string absoluteUrl = null, bool start = true)
     {
-        Directory.CreateDirectory(Path.Combine(Folder, "home"));
+        Directory.CreateDirectory(Path.Combine(Folder, "home", "Documents"));
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", DataPath);
         Environment.SetEnvironmentVariable("HOME", Path.Combine(Folder, "home"));
         Environment.SetEnvironmentVariable("UNITY_SCREEN", screen);
@@ -108,8 +108,21 @@ public sealed class GameSession : IDisposable
         return int.Parse(lines[skip].Groups[1].Value);
     }
 
-    public void Click(string text, int skip = 0) { Assert.Equal("", Player.Command("click " + Number(text, skip))); Player.Step(); }
-    public void Set(string text, string value) { Assert.Equal("", Player.Command("set " + Number(text) + " " + value)); Player.Step(); }
+    // Online requests run one at a time; a click while one is in flight is dropped by the game, so
+    // the tests wait for the reply first, as a person would.
+    bool Busy => game != null && (bool)typeof(SimpleBackgammon.Prototype.Prototype).GetField("onlineBusy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+    void Idle() { var end = DateTime.UtcNow.AddSeconds(10); while (Busy && DateTime.UtcNow < end) { Player.Step(); System.Threading.Thread.Sleep(5); } }
+
+    public void Click(string text, int skip = 0)
+    {
+        Idle();
+        var answer = Player.Command("click " + Number(text, skip));
+        // Lists that follow the server are rebuilt on each poll: show again and retry.
+        for (int i = 0; i < 20 && answer.StartsWith("the screen changed"); i++) { Idle(); answer = Player.Command("click " + Number(text, skip)); }
+        Assert.Equal("", answer);
+        Player.Step();
+    }
+    public void Set(string text, string value) { Idle(); Assert.Equal("", Player.Command("set " + Number(text) + " " + value)); Player.Step(); }
     public void Tap(float x, float y) { Assert.Equal("", Player.Command($"tap {x} {y}")); Player.Step(); }
     public void Escape() { Player.Command("key escape"); Player.Step(2); }
 
