@@ -111,7 +111,9 @@ namespace SimpleBackgammon.Prototype
             var sessionSpacer = new VisualElement();
             sessionSpacer.style.flexGrow = 1;
             modeBar.Add(sessionSpacer);
-            BuildOnlineControls(modeBar);
+            // Outside the game toolbar, which is disabled while watching or after the match, so
+            // the way back to the lobby stays open (as in the compact panel).
+            BuildOnlineControls(controlPanel);
         }
 
         void BuildCompactControlPanel(VisualElement controlPanel)
