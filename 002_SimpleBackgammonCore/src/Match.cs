@@ -118,9 +118,9 @@ Check(CubeValue(d.Cube)&&(d.CubeOwner==0||Player(d.CubeOwner))&&(d.Cube!=1?d.Cub
 Check(d.Winner==0||Player(d.Winner),"Ungültiger Matchsieger.");
 Check(d.Results!=null&&d.Results.Length<=199&&d.History!=null&&d.History.Length<=4,"Ungültiger Verlauf.");
 int white=0,black=0;bool expCrawford=d.Target==1,expUsed=d.Target==1;
-// The result list is the source of truth for scores, except in a first round with no results,
-// where stored scores are taken as given.
-bool hasResults=d.Results.Length!=0||d.Round==1;
+// The result list is the source of truth for scores whenever it has entries. Without results (a
+// new match, or an online match, whose rounds the server keeps) stored scores are taken as given.
+bool hasResults=d.Results.Length!=0;
 for(int i=0;i<d.Results.Length;i++)
 {var r=d.Results[i];Check(r!=null&&r.Round==i+1&&Player(r.Winner)&&r.Level is>=1and<=3&&CubeValue(r.Cube)&&
  r.Points==r.Level*r.Cube&&(!r.DoubleDeclined||r.Level==1),"Ungültiges Rundenergebnis.");

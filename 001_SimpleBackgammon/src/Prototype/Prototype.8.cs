@@ -38,7 +38,7 @@ namespace SimpleBackgammon.Prototype {
             if(selected!=-2&&!legal.Any(m=>m.From==selected&&(die==0||m.Die==die)))selected=-2;
             newGameButton.style.display=DisplayStyle.Flex;
             modeLabel.text=UseBot?T("Du")+" · "+ProfileName:T("2 lokale Spieler");
-            string roundText=match.RoundEnded?WinnerText(board.Winner)+" · "+match.Results.Last().Points+" "+T("Punkte"):"";
+            string roundText=match.RoundEnded?WinnerText(board.Winner)+(match.Results.Count>0?" · "+match.Results.Last().Points+" "+T("Punkte"):""):"";
             status.text=match.Winner!=0?WinnerText(match.Winner)+" · "+match.WhiteScore+" : "+match.BlackScore:match.RoundEnded?roundText:"";
             UpdateStats(0,1);UpdateStats(1,-1);
             cube.text="× "+match.Cube;

@@ -121,9 +121,10 @@ public sealed class GameSession : IDisposable
         for (int i = 0; i < 20 && answer.StartsWith("the screen changed"); i++) { Idle(); answer = Player.Command("click " + Number(text, skip)); }
         Assert.Equal("", answer);
         Player.Step();
+        Idle();
     }
     public void Set(string text, string value) { Idle(); Assert.Equal("", Player.Command("set " + Number(text) + " " + value)); Player.Step(); }
-    public void Tap(float x, float y) { Assert.Equal("", Player.Command($"tap {x} {y}")); Player.Step(); }
+    public void Tap(float x, float y) { Idle(); Assert.Equal("", Player.Command($"tap {x} {y}")); Player.Step(); }
     public void Escape() { Player.Command("key escape"); Player.Step(2); }
 
     /// <summary>Runs frames, moving the clock on by the given step each frame, until the screen shows the text.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -59,6 +60,26 @@ public sealed class Opponent
         return Call(action, fields);
     }
     public int Turn => (int)Last["state"]["board"]["turn"];
+
+    public SimpleBackgammon.Core.Board Board
+    {
+        get
+        {
+            var b = Last["state"]["board"];
+            int[] Ints(string key) => b[key].AsArray().Select(n => (int)n).ToArray();
+            return new SimpleBackgammon.Core.Board { Points = Ints("points"), Dice = Ints("dice"), Roll = Ints("roll"), WhiteBar = (int)b["bar"]["w"], BlackBar = (int)b["bar"]["b"],
+                WhiteOff = (int)b["off"]["w"], BlackOff = (int)b["off"]["b"], Turn = (int)b["turn"], Winner = (int)b["winner"], Rolled = (bool)b["rolled"] };
+        }
+    }
+
+    /// <summary>Rolls, plays the first legal move until none is left and ends the turn.</summary>
+    public void PlayTurn()
+    {
+        Command("roll");
+        for (var legal = SimpleBackgammon.Core.Rules.Legal(Board); legal.Count > 0; legal = SimpleBackgammon.Core.Rules.Legal(Board))
+            Command("move", new JsonObject { ["from"] = legal[0].From == -1 ? "bar" : legal[0].From, ["to"] = legal[0].To == 24 ? "off" : legal[0].To, ["die"] = legal[0].Die });
+        if (Board.Turn == -1) Command("end");
+    }
 }
 
 public static class OnlineSteps
@@ -76,5 +97,22 @@ public static class OnlineSteps
         game.Click("Weiter");
         game.WaitFor("Abmelden");
         return game;
+    }
+
+    /// <summary>The player creates a public room in the lobby and the opponent joins it: the player is White.</summary>
+    public static Opponent StartMatch(TestServer server, GameSession game, int target = 5, params string[] rules)
+    {
+        game.Click("Wartende Partien");
+        game.WaitFor("Partie erstellen");
+        game.Set("5", target.ToString());
+        foreach (var rule in rules) game.Click("[ ] " + rule);
+        game.Click("Partie erstellen", 1);
+        game.WaitFor("Wartende Partien (1)");
+        var bruno = new Opponent(server);
+        var room = bruno.Call("lobby")["rooms"].AsArray().Single();
+        bruno.Call("joinPublic", new JsonObject { ["roomId"] = (string)room["id"] });
+        game.WaitFor("Bruno");
+        game.WaitUntil(() => game.Shows("Würfeln"), "the match to start");
+        return bruno;
     }
 }
