@@ -164,7 +164,8 @@ namespace SimpleBackgammon.Prototype{public sealed partial class Prototype:MonoB
   layout.Add(OnlineLabel(T("Ein bereits auf diesem Gerät angemeldeter Zugang wird dabei ersetzt.")));
   Label error=OnlineLabel("");error.style.color=new Color(1,.45f,.35f);layout.Add(error);
   VisualElement row=new VisualElement();row.style.flexDirection=FlexDirection.Row;row.style.marginTop=8;layout.Add(row);
-  Button(row,O("signIn"),()=>{if(onlineBusy)return;SignInWithToken(payload.token,r=>error.text=r,()=>
+  // The import is offered at the start, before online mode, which the sign-in request needs.
+  Button(row,O("signIn"),()=>{if(onlineBusy)return;onlineMode=true;SignInWithToken(payload.token,r=>error.text=r,()=>
    {Close();ShowLobby();nextOnlinePoll=0;});});
   Button(row,T("Abbrechen"),()=>{Close();continueNormalFlow();});
  }

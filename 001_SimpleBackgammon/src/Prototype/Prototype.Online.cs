@@ -130,7 +130,8 @@ namespace SimpleBackgammon.Prototype
             // from here.
             if (OnlineActive || onlineRoom != null) return;
             CancelOnlineRequest(); Close(); onlineMode = false; onlineLobbyVisible = false; onlineSearching = false; onlineState = null; shownOffer = null;
-            if (offlineReturn != null) { RestoreFrame(offlineReturn); offlineReturn = null; }
+            // Bot profiles saved while online are kept; the paused game brings back everything else.
+            if (offlineReturn != null) { var bots = customBots; RestoreFrame(offlineReturn); customBots = bots; offlineReturn = null; }
             BuildInterface();
         }
         private void DeclineOnlineOnboarding() { PlayerPrefs.SetInt("sgb.online.skip", 1); PlayerPrefs.Save(); OfflineAgain(); }
