@@ -114,5 +114,9 @@ public class MatchTests
         Assert.Throws<InvalidDataException>(() => Match.Restore(history));
         var checkers = m.Export(); checkers.Board.Points[0] = 0;
         Assert.Throws<InvalidDataException>(() => Match.Restore(checkers));
+        // An online match carries no results: its stored scores are taken as given.
+        var won = RulesTests.Position(-1, (5, 15)); won.Winner = -1;
+        var online = Match.FromOnline(won, 1, 0, 1, 1, 1, 0, -1, false, true, null);
+        Assert.Equal(1, Match.Restore(online.Export()).BlackScore);
     }
 }
