@@ -122,6 +122,23 @@ public class RoomTests
     }
 
     [Fact]
+    public void ChallengeAPlayerFromTheListWhoJoinsTheInvitation()
+    {
+        using var server = new TestServer();
+        using var game = OnlineSteps.NewPlayer(server);
+        var bruno = new Opponent(server);
+        game.Click("Spieler");
+        game.WaitFor("Bruno");
+        game.Click("Herausfordern");
+        game.WaitFor("Herausfordern · Bruno");
+        game.Click("Öffentlich");
+        var room = bruno.Call("lobby")["rooms"].AsArray().Single();
+        Assert.True((bool)room["invited"]);
+        bruno.Call("joinPrivate", new JsonObject { ["roomId"] = (string)room["id"] });
+        game.WaitUntil(() => game.Shows("Bruno") && !game.Shows("Abmelden"), "the match");
+    }
+
+    [Fact]
     public void AChallengedPlayerSeesTheBannerAndJoinsAndARunningRoomCanBeWatched()
     {
         using var server = new TestServer();
