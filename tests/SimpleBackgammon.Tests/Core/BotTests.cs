@@ -10,6 +10,10 @@ public class BotTests
 {
     static Board Opening(int first, int second) { var b = Board.Initial(); b.Turn = -1; return Rules.SetRoll(b, first, second); }
 
+    // A scattered position whose two-ply search on 1-1 needs more nodes than the budget allows.
+    static Board Scattered => Rules.SetRoll(RulesTests.Position(-1, (0, -1), (2, -1), (4, -1), (6, -1), (9, -2), (12, -1), (14, -2), (16, -1), (18, -2), (20, -2), (22, -2),
+        (1, 1), (3, 1), (5, 1), (7, 1), (8, 2), (11, 1), (13, 2), (15, 1), (17, 2), (19, 1), (21, 1), (23, 1)), 1, 1);
+
     static Board PlayPlan(Board b, BotPlan plan)
     {
         foreach (var m in plan.Moves) b = Rules.Commit(b, m);
@@ -28,9 +32,7 @@ public class BotTests
     [Fact]
     public void ASearchPastItsBudgetStillReturnsALegalPlan()
     {
-        // A scattered position whose two-ply search on 1-1 needs more nodes than the budget allows.
-        var b = Rules.SetRoll(RulesTests.Position(-1, (0, -1), (2, -1), (4, -1), (6, -1), (9, -2), (12, -1), (14, -2), (16, -1), (18, -2), (20, -2), (22, -2),
-            (1, 1), (3, 1), (5, 1), (7, 1), (8, 2), (11, 1), (13, 2), (15, 1), (17, 2), (19, 1), (21, 1), (23, 1)), 1, 1);
+        var b = Scattered;
         var plan = Bot.Choose(b, BotProfile.Standard(3), 3);
         Assert.True(plan.BudgetReached);
         Assert.Equal(4, plan.Moves.Length);
@@ -42,7 +44,7 @@ public class BotTests
     {
         using var cancel = new CancellationTokenSource();
         var token = cancel.Token;
-        var task = Task.Run(() => Bot.Choose(Opening(2, 2), BotProfile.Standard(3), 3, token), token);
+        var task = Task.Run(() => Bot.Choose(Scattered, BotProfile.Standard(3), 3, token), token);
         Thread.Sleep(100);
         cancel.Cancel();
         Assert.ThrowsAny<OperationCanceledException>(() => task.GetAwaiter().GetResult());
