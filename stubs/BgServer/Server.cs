@@ -125,7 +125,7 @@ public sealed class Server
             case "find": return FindMatch(me, b);
             case "poll":
                 {
-                    var room = rooms.Values.FirstOrDefault(r => !r.Waiting && r.ClosedBy == null && r.Match.Winner == 0 && r.Seat(me.Id) != 0);
+                    var room = Playing(me.Id);
                     return room == null ? new JsonObject() : new JsonObject { ["roomId"] = room.Id };
                 }
             case "cancel": searches.Remove(me.Id); return new JsonObject { ["cancelled"] = true };
@@ -165,11 +165,12 @@ public sealed class Server
 
     Room Find(JsonObject b) => rooms.GetValueOrDefault(Text(b, "roomId") ?? "") ?? throw new Failure(404, "NOT_FOUND", "Partie nicht gefunden.");
     Room ByInvite(JsonObject b) => rooms.Values.FirstOrDefault(r => r.Invite == Text(b, "invite") && r.Waiting) ?? throw new Failure(404, "NOT_FOUND", "Einladung nicht gefunden.");
+    Room Playing(string id) => rooms.Values.FirstOrDefault(r => !r.Waiting && r.ClosedBy == null && r.Match.Winner == 0 && r.Seat(id) != 0);
     Room RoomOf(string id) => rooms.Values.FirstOrDefault(r => r.ClosedBy == null && (r.Waiting ? r.Creator == id : r.Match.Winner == 0 && r.Seat(id) != 0));
 
     JsonObject Profile(Player p, Room room = null)
     {
-        var playing = rooms.Values.FirstOrDefault(r => !r.Waiting && r.ClosedBy == null && r.Match.Winner == 0 && r.Seat(p.Id) != 0);
+        var playing = Playing(p.Id);
         bool invited = rooms.Values.Any(r => r.Waiting && r.Recipient == p.Id);
         return new JsonObject
         {

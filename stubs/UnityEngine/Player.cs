@@ -122,9 +122,7 @@ namespace UnityEngine
                 Step();
                 while (!quitting && lines.TryTake(out var line))
                 {
-                    var parts = line.Trim().Split(' ', 2);
-                    if (parts[0] == "wait" && double.TryParse(parts.ElementAtOrDefault(1), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s)) Wait(s);
-                    else output.Write(Command(line));
+                    output.Write(Command(line));
                     output.Flush();
                 }
                 if (lines.IsCompleted) quitting = true;
@@ -218,8 +216,8 @@ namespace UnityEngine
             return documents.Where(d => d.enabled && !d.destroyed).SelectMany(d => Walk(d.rootVisualElement));
         }
 
-        static bool TakesInput(VisualElement e) => e is Button || e is Foldout || e.GetType().BaseType is { IsGenericType: true } && e.GetType().BaseType.GetGenericTypeDefinition() == typeof(BaseField<>)
-            || e is BaseField<string> || e is BaseField<int> || e is BaseField<bool> || e.Handles(typeof(ClickEvent)) || e.Handles(typeof(PointerUpEvent));
+        static bool TakesInput(VisualElement e) => e is Button || e is BaseField<string> || e is BaseField<int> || e is BaseField<bool>
+            || e.Handles(typeof(ClickEvent)) || e.Handles(typeof(PointerUpEvent));
 
         static string Text(VisualElement e) => e switch
         {

@@ -87,7 +87,6 @@ public class RoomTests
         game.WaitFor("0|7");
 
         using var second = new TestServer();
-        System.Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", second.Hosts);
         using var other = OnlineSteps.NewPlayer(second, "Dora");
         var carl = new Opponent(second, "Carl");
         carl.Call("create", new JsonObject { ["target"] = 5, ["private"] = false });
@@ -153,7 +152,6 @@ public class RoomTests
         game.WaitFor("0|3");
 
         using var second = new TestServer();
-        System.Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", second.Hosts);
         using var watcher = OnlineSteps.NewPlayer(second, "Dora");
         var carl = new Opponent(second, "Carl");
         carl.Call("create", new JsonObject { ["target"] = 5, ["private"] = false });

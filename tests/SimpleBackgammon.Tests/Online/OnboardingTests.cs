@@ -26,11 +26,7 @@ public class OnboardingTests
         game.WaitFor("Abmelden");
         Assert.Contains("Anna", game.Screen);
         // Offline through the bots tab and back: the account comes back through "me".
-        game.Click("BOTs");
-        game.WaitFor("Spiel starten: 2 lokale Spieler");
-        game.Click("Spiel starten: 2 lokale Spieler");
-        game.WaitFor("Neues Spiel –");
-        game.Click("Abbrechen");
+        OnlineSteps.GoOffline(game);
         game.Click("Online");
         game.WaitFor("Abmelden");
         Assert.Contains("Anna", game.Screen);
@@ -41,10 +37,7 @@ public class OnboardingTests
     {
         using var server = new TestServer();
         using var game = OnlineSteps.NewPlayer(server);
-        game.Click("BOTs");
-        game.WaitFor("Spiel starten: 2 lokale Spieler");
-        game.Click("Spiel starten: 2 lokale Spieler");
-        game.Click("Abbrechen");
+        OnlineSteps.GoOffline(game);
         using var other = new TestServer();
         System.Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", other.Hosts);
         game.Click("Online");

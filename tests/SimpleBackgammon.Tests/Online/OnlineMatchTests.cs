@@ -106,9 +106,7 @@ public class OnlineMatchTests
         game.Click("Speichern");
         game.WaitFor("Abmelden");
         var file = Assert.Single(Directory.GetFiles(Path.Combine(game.DataPath, "Recordings")));
-        game.Click("BOTs");
-        game.Click("Spiel starten: 2 lokale Spieler");
-        game.Click("Abbrechen");
+        OnlineSteps.GoOffline(game);
         game.Click("⇅");
         game.Set("Dateipfad (.sgb.json)", file);
         game.Click("Datei laden – Wiedergabe öffnen");

@@ -99,6 +99,16 @@ public static class OnlineSteps
         return game;
     }
 
+    /// <summary>Back offline through the bots tab, leaving the new-game dialog unchanged.</summary>
+    public static void GoOffline(GameSession game)
+    {
+        game.Click("BOTs");
+        game.WaitFor("Spiel starten: 2 lokale Spieler");
+        game.Click("Spiel starten: 2 lokale Spieler");
+        game.WaitFor("Neues Spiel –");
+        game.Click("Abbrechen");
+    }
+
     /// <summary>The player creates a public room in the lobby and the opponent joins it: the player is White.</summary>
     public static Opponent StartMatch(TestServer server, GameSession game, int target = 5, params string[] rules)
     {
