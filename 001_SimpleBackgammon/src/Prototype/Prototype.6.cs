@@ -269,13 +269,13 @@ namespace SimpleBackgammon.Prototype{public sealed partial class Prototype:MonoB
   root.style.flexGrow=1;root.style.backgroundColor=new Color(.055f,.065f,.08f);root.style.color=new Color(.88f,.9f,.94f);root.style.fontSize=14;ApplyUiFont();
   VisualElement header=new VisualElement();header.style.flexDirection=FlexDirection.Row;header.style.flexWrap=Wrap.Wrap;
   status=new Label{style={unityFontStyleAndWeight=FontStyle.Bold,flexGrow=1}};header.Add(status);
-  modeLabel=new Label{style={color=new Color(.65f,.72f,.67f)}};root.Add(header);
+  modeLabel=new Label{style={color=new Color(.65f,.72f,.67f)}};header.Add(modeLabel);root.Add(header);
   view=new BoardView{PointClicked=ChoosePoint,CheckerDoubleClicked=QuickMove,DieClicked=value=>{if(!Playing)return;die=die==value?0:value;Refresh();},RollClicked=Roll,EndClicked=End};
   view.ApplyTheme(theme);
   VisualElement side=new VisualElement();side.AddToClassList("sgb-control-panel");
   if(SmallScreen())BuildCompactControlPanel(side);else BuildStandardControlPanel(side);
   BuildPlayArea(view,side);if(compactBottomBar!=null)root.Add(compactBottomBar);
-  hint=new Label{style={whiteSpace=WhiteSpace.Normal,color=new Color(.72f,.8f,.74f)}};hint.AddToClassList("sgb-hint");
+  hint=new Label{style={whiteSpace=WhiteSpace.Normal,color=new Color(.72f,.8f,.74f)}};hint.AddToClassList("sgb-hint");root.Add(hint);
   // Rich text is disabled on every label so player names and server text display literally.
   root.Query<Label>().ForEach(label=>label.enableRichText=false);
   UiDirection.Apply(root,UiText.RightToLeft);Fit();Refresh();

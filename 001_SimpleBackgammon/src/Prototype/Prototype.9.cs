@@ -38,7 +38,7 @@ namespace SimpleBackgammon.Prototype
             var spacer = new VisualElement { style = { flexGrow = 1 } }; replayControls.Add(spacer);
             resumeButton=Button(replayControls, "Ab hier weiterspielen", ConfirmContinue);
             returnButton=Button(replayControls, "Zurück zum Spiel", ReturnLive);
-            replayLabel = new Label { enableRichText=false }; replayLabel.style.whiteSpace=WhiteSpace.Normal;
+            replayLabel = new Label { enableRichText=false }; replayLabel.style.whiteSpace=WhiteSpace.Normal; toolbar.Add(replayLabel);
             // A fresh session starts its journal with one frame of the initial position, so the
             // replay cursor always has step 0 to land on; the language is fixed here so a later
             // switch does not relabel it.

@@ -34,6 +34,7 @@ public class BotOpponentTests
         game.Click("× 1");
         game.Click("Doppel anbieten");
         game.WaitFor("× 2");
+        Assert.Contains("BOT · Annehmen", game.Screen);
         Assert.Equal(-1, game.Match.CubeOwner);
         game.Click("X");
         game.Click("Normal · 2 Punkte");

@@ -20,9 +20,11 @@ public class LanguageTests
         game.Set("{Deutsch | Boarisch", "Boarisch");
         Assert.Equal("bar", UiText.Language);
         Assert.Contains("Neues Spiel", game.Screen);
+        Assert.DoesNotContain("online.", game.Screen);
         Assert.Equal(LanguageDirection.LTR, game.Root.languageDirection);
         game.Set("{Deutsch | English", "العربية");
         Assert.Equal(LanguageDirection.RTL, game.Root.languageDirection);
+        Assert.DoesNotContain("online.", game.Screen);
         Assert.Equal("ar", PlayerPrefs.GetString("sgb.language"));
         Assert.Empty(Player.Errors);
     }

@@ -29,6 +29,7 @@ public class RecordingTests
         game.Click("◀");
         game.Click("▶");
         game.Click("⏮");
+        Assert.Contains("\nWiedergabe · 1/", game.Screen);
         game.Click("Gespeicherter Stand");
         Assert.Equal(moved, TwoPlayerTests.Pips(game));
         game.Click("⏮");

@@ -15,6 +15,9 @@ public class StartTests
         Assert.Contains("Neues Spiel", board);
         Assert.Contains("0|5", board);
         Assert.Contains("{2 lokale Spieler | Anfänger", board);
+        // The mode and the turn hint.
+        Assert.StartsWith("Du · Fortgeschritten\n", board);
+        Assert.Contains("\nWürfeln / Verdopplung anbieten\n", board);
         Assert.Empty(UnityEngine.Player.Errors);
     }
 }

@@ -32,6 +32,8 @@ public class OnlineMatchTests
             game.WaitUntil(() => game.Match.Board.Turn == -1 || game.Match.Board.Dice.Length < dice, "the quick move");
         }
         Assert.Equal(-1, bruno.State()["state"]["board"]["turn"].GetValue<int>());
+        Assert.StartsWith("Spieler · Weiß\n", game.Screen);
+        Assert.Contains("\nDein Gegner ist am Zug.\n", game.Screen);
         bruno.PlayTurn();
         game.WaitUntil(() => game.Match.Board.Turn == 1 && TwoPlayerTests.Pips(game).Split(' ')[1] != "167", "the opponent's turn");
         Assert.Empty(Player.Errors);
