@@ -1,7 +1,7 @@
 using System;
 
 namespace SimpleBackgammon.Core{
-[Serializable]public sealed class OfferData{public int Kind;public int From;public int Level;}
+[Serializable]public sealed class OfferData{public int Kind;public int From;public int Level;public int Chain;}
 [Serializable]public sealed class RoundData{public int Round;public int Winner;public int Level;public int Cube;public int Points;public int WhiteScore;public int BlackScore;public bool DoubleDeclined;}
 [Serializable]public sealed class MatchData
 {public Board Board=null!;public int Target,WhiteScore,BlackScore,Round,Cube,CubeOwner,Winner;public bool Crawford,CrawfordUsed,HasPending;

@@ -50,7 +50,7 @@ public Match OfferResignation(int player,int level){RequireTurn(player);Require(
 public Match Answer(int player,bool accept)
 {Require(player==1||player==-1,"Invalid player.");Require(Winner==0&&!RoundEnded&&Pending!=null&&Pending.From==-player,"No offer for this player.");var m=Copy();var o=m.Pending!;m.Pending=null;
 if(o.Kind==OfferKind.Double)
-{if(accept){m.Cube*=2;m.CubeOwner=player;}else m.Finish(o.From,1,true);}
+{if(accept){m.Cube*=2;if(o.Chain==0)m.CubeOwner=player;}else m.Finish(o.From,1,true);}
 else if(accept)m.Finish(player,o.Level);return m;}
 /// <summary>
 /// With Jacoby, gammons and backgammons count as single while the cube is still centred.
@@ -81,7 +81,7 @@ history=[],results=[]};
 }
 public MatchData Export()=>new(){Board=Board.Copy(),Target=Target,WhiteScore=WhiteScore,BlackScore=BlackScore,Round=Round,Cube=Cube,
 CubeOwner=CubeOwner,Winner=Winner,Crawford=Crawford,CrawfordUsed=CrawfordUsed,HasPending=Pending!=null,
-Pending=Pending==null?null:new OfferData{Kind=(int)Pending.Kind,From=Pending.From,Level=Pending.Level},History=history.Select(b=>b.Copy()).ToArray(),
+Pending=Pending==null?null:new OfferData{Kind=(int)Pending.Kind,From=Pending.From,Level=Pending.Level,Chain=Pending.Chain},History=history.Select(b=>b.Copy()).ToArray(),
 Results=results.Select(r=>new RoundData{Round=r.Round,Winner=r.Winner,Level=r.Level,Cube=r.Cube,Points=r.Points,WhiteScore=r.WhiteScore,BlackScore=r.BlackScore,DoubleDeclined=r.DoubleDeclined}).ToArray()};
 
 static void Check(bool ok,string message)=>GameRecording.Require(ok,message);
@@ -145,10 +145,13 @@ int wonMatch=hasResults?(white>=d.Target?1:black>=d.Target?-1:0):d.Winner;
 Check(d.Winner==wonMatch&&(wonMatch==0|ended),"Widersprüchlicher Matchsieger.");
 Check(!ended||(!d.HasPending&&d.History.Length==0),"Angebot oder Undo nach Rundenschluss.");
 if(d.HasPending)
-{var o=d.Pending;Check(o!=null,"Angebot fehlt.");Check(!ended&&o.From==d.Board.Turn&&o.Kind is>=0and<=1&&o.Level is>=1and<=3,"Ungültiges Angebot.");
- // A double offer stored here is a fresh offer with no beaver chain, so it is checked under the
- // normal doubling rules.
- if(o.Kind==0)Check(o.Level==2&&!d.Board.Rolled&&!d.Crawford&&(d.CubeOwner==0||d.CubeOwner==o.From)&&d.Cube<Math.Max(d.Target-white,d.Target-black),"Unzulässiges Doppelangebot.");}
+{var o=d.Pending;Check(o!=null,"Angebot fehlt.");bool onTurn=o!.From==d.Board.Turn;
+ // As in FromOnline: a resignation comes from the player on turn; a double with an even chain too,
+ // one with an odd chain (a beaver) from the opponent.
+ Check(!ended&&o.Kind is>=0and<=1&&o.Level is>=1and<=3&&o.Chain is>=0and<=2&&(o.Kind==1?onTurn:o.Chain%2==0==onTurn),"Ungültiges Angebot.");
+ // A fresh double is checked under the normal doubling rules; a beaver or raccoon has already
+ // taken the cube for the one who made it.
+ if(o.Kind==0)Check(o.Level==2&&!d.Board.Rolled&&!d.Crawford&&(o.Chain==0?(d.CubeOwner==0||d.CubeOwner==o.From)&&d.Cube<Math.Max(d.Target-white,d.Target-black):d.CubeOwner==o.From),"Unzulässiges Doppelangebot.");}
 foreach(var before in d.History)ValidateBoard(before);
 for(int i=0;i<d.History.Length;i++)
 {var before=d.History[i];ValidateBoard(before);var after=i+1<d.History.Length?d.History[i+1]:d.Board;
@@ -157,6 +160,6 @@ Check(before.Turn==d.Board.Turn&&before.Rolled&&before.Winner==0,"Ungültiger Un
 // board, so undo can replay only real moves.
 Check(Rules.Legal(before).Any(m=>SameBoard(Rules.Commit(before,m),after)),"Ungültiger Undo-Zug.");}
 return new Match{Board=d.Board.Copy(),Target=d.Target,WhiteScore=white,BlackScore=black,Round=d.Round,Cube=d.Cube,CubeOwner=d.CubeOwner,Winner=d.Winner,
-Crawford=d.Crawford,CrawfordUsed=d.CrawfordUsed,Pending=!d.HasPending?null:new Offer((OfferKind)d.Pending!.Kind,d.Pending.From,d.Pending.Level),
+Crawford=d.Crawford,CrawfordUsed=d.CrawfordUsed,Pending=!d.HasPending?null:new Offer((OfferKind)d.Pending!.Kind,d.Pending.From,d.Pending.Level,d.Pending.Chain),
 history=d.History.Select(b=>b.Copy()).ToList(),results=d.Results.Select(r=>new RoundResult(r.Round,r.Winner,r.Level,r.Cube,r.WhiteScore,r.BlackScore,r.DoubleDeclined)).ToList()};}
 }}

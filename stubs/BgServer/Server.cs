@@ -147,7 +147,7 @@ public sealed class Server
                 {
                     var room = Find(b);
                     if (room.Seat(me.Id) == 0 && room.Creator != me.Id) throw new Failure(403, "DENIED", "Kein Zugriff auf diese Partie.");
-                    if (room.Waiting) rooms.Remove(room.Id); else if (room.ClosedBy == null) { room.ClosedBy = me.Name; room.ClosedAt = Now; room.Version++; }
+                    if (room.Waiting) rooms.Remove(room.Id); else if (room.ClosedBy == null && room.Match.Winner == 0) { room.ClosedBy = me.Name; room.ClosedAt = Now; room.Version++; }
                     return new JsonObject { ["ended"] = true };
                 }
             default: return Command(me, action, b);

@@ -220,7 +220,7 @@ namespace SimpleBackgammon.Prototype
             /// Switch to the lobby's third tab and remember the room in PlayerPrefs. Any old game
             /// state is dropped, and setting nextOnlinePoll to 0 makes the next poll run at once.
             /// </summary>
-            internal void OnRoomCreated(Reply r) { owner.lobbyTab = 2; owner.onlineInvite = r.invite; owner.onlineRoom = r.roomId; owner.onlineWatching = false; owner.onlineState = null; UnityEngine.PlayerPrefs.SetString("sgb.online.room", owner.onlineRoom); UnityEngine.PlayerPrefs.Save(); owner.Close(); owner.ShowLobby(); owner.nextOnlinePoll = 0; }
+            internal void OnRoomCreated(Reply r) { owner.lobbyTab = 2; owner.onlineInvite = r.invite; owner.onlineRoom = r.roomId; owner.onlineWatching = false; owner.onlineState = null; owner.ResetRecording(); UnityEngine.PlayerPrefs.SetString("sgb.online.room", owner.onlineRoom); UnityEngine.PlayerPrefs.Save(); owner.Close(); owner.ShowLobby(); owner.nextOnlinePoll = 0; }
             internal void CopyInvite() { UnityEngine.GUIUtility.systemCopyBuffer = "https://callaza.example/bg/#invite=" + owner.onlineInvite; }
             internal void PeekInvite()
             {
@@ -345,8 +345,8 @@ namespace SimpleBackgammon.Prototype
                     if (string.IsNullOrWhiteSpace(path)) throw new InvalidDataException("Bitte eine Datei wählen oder einen vollständigen Dateipfad eingeben.");
                     var info = new FileInfo(path.Trim());
                     // Files must exist and be between 2 bytes and 64 MB (67,108,864 bytes).
-                    // InvalidDataException derives from IOException, so these messages reach the
-                    // status label through the catch below.
+                    // InvalidDataException derives from SystemException, so the catch below names
+                    // it, and these messages reach the status label.
                     if (!info.Exists || info.Length < 2 || info.Length > 64L * 1024 * 1024) throw new InvalidDataException("Datei fehlt, ist leer oder größer als 64 MB.");
                     // JsonUtility throws ArgumentException on malformed JSON, and that is caught
                     // below as well.
@@ -356,7 +356,7 @@ namespace SimpleBackgammon.Prototype
                     if ((object)recording == null) throw new InvalidDataException("Die Datei enthält keine Aufzeichnung.");
                     owner.EnterReplay(recording);
                 }
-                catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is ArgumentException || error is OverflowException)
+                catch (Exception error) when (error is IOException || error is InvalidDataException || error is UnauthorizedAccessException || error is ArgumentException || error is OverflowException)
                 { Prototype.FileError(statusText, error); }
             }
             internal void ListSaved()

@@ -323,7 +323,7 @@ namespace SimpleBackgammon.Prototype
             // Würfeln wenn nötig
             if (!board.Rolled)
             {
-                if (AutoRoll(side)) Roll();
+                if (AutoRoll(side) && Bot.Race(board)) Roll();
                 return;
             }
 

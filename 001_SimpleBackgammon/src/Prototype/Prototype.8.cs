@@ -126,12 +126,13 @@ namespace SimpleBackgammon.Prototype {
         void ChooseResignation() {
             if(!Playing)return;var card=Dialog(Name(board.Turn)+": "+T("Runde aufgeben?"));
             // Levels 1 to 3 are worth cube × level points, e.g. cube 4 at level 2 gives 8 points
-            // to the opponent.
-            for(int level=1;level<=3;level++){int lv=level;Button(card,Level(lv)+" · "+match.Cube*lv+" "+T("Punkte")+" → "+Name(-board.Turn),()=>{Close();
+            // to the opponent; with Jacoby and the cube centred every level scores 1.
+            for(int level=1;level<=3;level++){int lv=level;Button(card,Level(lv)+" · "+ResignPoints(lv)+" "+T("Punkte")+" → "+Name(-board.Turn),()=>{Close();
             if(OnlineMode){OnlineCommand("resign",Fields("level",lv));}
             else {Change(match.OfferResignation(board.Turn,lv));OfferReply();}});}
             Button(card,"Weiterspielen",Close);
         }
+        int ResignPoints(int level)=>match.Cube*(match.Jacoby&&match.CubeOwner==0?1:level);
         void OfferReply() {
             if(OnlineMode){OnlineOfferReply();return;}
             if(replaying) return;var o=match.Pending;if(o==null)return;
@@ -140,7 +141,7 @@ namespace SimpleBackgammon.Prototype {
             int responder=-o.From;
             string text=Name(o.From)+" → "+Name(responder)+"\n"+(o.Kind==OfferKind.Double
                 ?T("Verdopplung anbieten")+" ×"+match.Cube*2+"\n"+T("Ablehnen")+": "+match.Cube+" "+T("Punkte")+" → "+Name(o.From)
-                :T("Aufgabe anbieten")+": "+Level(o.Level)+"\n"+T("Annehmen")+": "+match.Cube*o.Level+" "+T("Punkte")+" → "+Name(responder));
+                :T("Aufgabe anbieten")+": "+Level(o.Level)+"\n"+T("Annehmen")+": "+ResignPoints(o.Level)+" "+T("Punkte")+" → "+Name(responder));
             var card=Dialog(text);modalCloseAction=null;
             Button(card,"Annehmen",()=>{Close();Change(match.Answer(responder,true));});
             // A beaver keeps the offer open, so OfferReply runs again for the next answer.

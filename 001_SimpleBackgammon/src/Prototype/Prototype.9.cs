@@ -283,7 +283,7 @@ namespace SimpleBackgammon.Prototype
             Button(d,"Aktuelle Aufzeichnung ansehen",()=>{
                 // The same button closes the view when already replaying, by returning to the
                 // paused live game.
-                if(replaying){ReturnLive();return;}
+                if(replaying){Close();ReturnLive();return;}
                 EnterReplay(ExportRecording());
             });
             d.Add(saved);files.ListSaved();

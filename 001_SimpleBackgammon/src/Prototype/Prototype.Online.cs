@@ -297,8 +297,9 @@ namespace SimpleBackgammon.Prototype
             if (onlineWatching || onlineState == null || offer.From == onlineState.player || onlineBusy || modal != null) return;
             string key = onlineRoom + "/" + onlineState.version; shownOffer = key;
             // A double shows the new cube value, for example ×4 on a cube of 2; a resignation
-            // shows its level and cube times level points, for example 2 × 3 = 6.
-            VisualElement dialog = Dialog(OnlineName(offer.From) + " · " + T(offer.Kind == OfferKind.Double ? "Verdopplung anbieten" : "Aufgabe anbieten") + " · " + (offer.Kind == OfferKind.Double ? "×" + (match.Cube * 2) : Level(offer.Level) + " · " + match.Cube * offer.Level + " " + T("Punkte")));
+            // shows its level and the points it scores, for example 2 × 3 = 6 (1 with Jacoby and
+            // the cube centred).
+            VisualElement dialog = Dialog(OnlineName(offer.From) + " · " + T(offer.Kind == OfferKind.Double ? "Verdopplung anbieten" : "Aufgabe anbieten") + " · " + (offer.Kind == OfferKind.Double ? "×" + (match.Cube * 2) : Level(offer.Level) + " · " + ResignPoints(offer.Level) + " " + T("Punkte")));
             modalCloseAction = null; Button(dialog, "Annehmen", () => { Close(); shownOffer = null; OnlineCommand("answer", Fields("accept", true)); });
             if (offer.Kind == OfferKind.Double && match.CanBeaver(onlineState.player))
                 Button(dialog, offer.Chain == 0 ? T("Beaver") : T("Raccoon"), () => { Close(); shownOffer = null; OnlineCommand("beaver"); });

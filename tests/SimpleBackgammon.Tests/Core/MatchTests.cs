@@ -55,8 +55,14 @@ public class MatchTests
         m = m.Beaver(1);
         Assert.Equal((4, 1, 2), (m.Cube, m.CubeOwner, m.Pending.Chain));
         Assert.False(m.CanBeaver(-1));
-        m = m.Answer(-1, true);
-        Assert.Equal((8, -1), (m.Cube, m.CubeOwner));
+        // The one who made the accepted beaver or raccoon keeps the cube.
+        Assert.Equal(-1, Match.Start(9, beavers: true).OfferDouble(1).Beaver(-1).Answer(1, true).CubeOwner);
+        var restored = Match.Restore(m.Export());
+        Assert.Equal(2, restored.Pending.Chain);
+        m = restored.Answer(-1, true);
+        Assert.Equal((8, 1), (m.Cube, m.CubeOwner));
+        var forged = Match.Start(9, beavers: true).OfferDouble(1).Beaver(-1).Export(); forged.Pending.Chain = 0;
+        Assert.Throws<InvalidDataException>(() => Match.Restore(forged));
     }
 
     [Fact]

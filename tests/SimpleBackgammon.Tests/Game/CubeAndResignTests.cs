@@ -72,7 +72,10 @@ public class CubeAndResignTests
     public void JacobyCountsAGammonAsSingleWhileTheCubeIsCentred()
     {
         using var game = NewMatch(5, "Jacoby-Regel");
-        Resign(game, "Backgammon · 3", true);
+        game.Click("X");
+        game.Click("Backgammon · 1 Punkte");
+        Assert.Contains("Annehmen: 1 Punkte", game.Screen);
+        game.Click("Annehmen");
         Assert.Contains("1|5", game.Screen);
     }
 

@@ -43,7 +43,10 @@ public class SettingsTests
         Assert.Contains("Bis wieviel? (1–99): 11", game.Screen);
         Assert.Contains("[x] Jacoby-Regel", game.Screen);
         game.Click("Spiel starten");
-        // White and Black roll by themselves.
+        // White and Black roll by themselves once no checker can be hit, not before.
+        Player.Step(10);
+        Assert.False(game.Match.Board.Rolled);
+        game.PlayFrom(game.Recording(Core.RulesTests.Position(1, (0, 2), (23, -2))));
         game.WaitUntil(() => game.Match.Board.Rolled, "the automatic roll");
         Assert.Equal(1, PlayerPrefs.GetInt("sgb.auto.rollB"));
     }

@@ -43,6 +43,12 @@ public class RecordingTests
         game.Click("⇅");
         game.Click("Aktuelle Aufzeichnung ansehen");
         Assert.Contains("Ab hier weiterspielen", game.Screen);
+        // Pressed again during the replay, it closes the view.
+        game.Click("⇅");
+        game.Click("Aktuelle Aufzeichnung ansehen");
+        Assert.DoesNotContain("Ab hier weiterspielen", game.Screen);
+        game.Click("⇅");
+        game.Click("Aktuelle Aufzeichnung ansehen");
         game.Click("Ab hier weiterspielen");
         game.Click("Hier weiterspielen");
         Assert.Equal("167 167", TwoPlayerTests.Pips(game));
@@ -74,5 +80,11 @@ public class RecordingTests
         game.Click("Datei laden – Wiedergabe öffnen");
         Assert.Contains("Datei konnte nicht verarbeitet werden.", game.Screen);
         Assert.Equal("167 167", TwoPlayerTests.Pips(game));
+        // A saved file with no steps, opened from the list.
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(game.DataPath, "Recordings")).FullName, "leer.sgb.json"), "{\"Frames\":[]}");
+        game.Click("Schließen");
+        game.Click("⇅");
+        game.Click("leer.sgb.json");
+        Assert.Contains("Datei konnte nicht verarbeitet werden.", game.Screen);
     }
 }

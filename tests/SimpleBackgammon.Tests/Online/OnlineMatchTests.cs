@@ -105,6 +105,11 @@ public class OnlineMatchTests
         Assert.Contains("(-16.0)", game.Screen);
         game.Click("OK");
         game.WaitFor("Diese Partie zu Trainingszwecken speichern?");
+        // The opponent leaves the finished room: the prompt stays and the end is not shown again.
+        bruno.Call("abort", new JsonObject { ["roomId"] = bruno.Room });
+        var polled = Time.unscaledTime + 3;
+        game.WaitUntil(() => Time.unscaledTime > polled, "two polls", step: .1);
+        Assert.DoesNotContain("1500.0 → ", game.Screen);
         game.Click("Speichern");
         game.WaitFor("Abmelden");
         var file = Assert.Single(Directory.GetFiles(Path.Combine(game.DataPath, "Recordings")));
@@ -112,6 +117,8 @@ public class OnlineMatchTests
         game.Click("⇅");
         game.Set("Dateipfad (.sgb.json)", file);
         game.Click("Datei laden – Wiedergabe öffnen");
+        // The recording starts with the online match, not the earlier offline one (to 5).
+        Assert.Contains("\nWiedergabe · 1/3 · Runde 1 · Punkte 0:0 / 1\n", game.Screen);
         game.Click("⏭");
         Assert.True(game.Shows("1|1"), string.Join("\n", Player.Errors));
     }
