@@ -55,7 +55,8 @@ else if(accept)m.Finish(player,o.Level);return m;}
 /// <summary>
 /// With Jacoby, gammons and backgammons count as single while the cube is still centred.
 /// </summary>
-void Finish(int player,int level,bool doubleDeclined=false){if(Jacoby&&level>1&&CubeOwner==0)level=1;Board.Winner=player;if(player==1)WhiteScore+=Cube*level;else BlackScore+=Cube*level;results.Add(new RoundResult(Round,player,level,Cube,WhiteScore,BlackScore,doubleDeclined));
+public int ScoredLevel(int level)=>Jacoby&&level>1&&CubeOwner==0?1:level;
+void Finish(int player,int level,bool doubleDeclined=false){level=ScoredLevel(level);Board.Winner=player;if(player==1)WhiteScore+=Cube*level;else BlackScore+=Cube*level;results.Add(new RoundResult(Round,player,level,Cube,WhiteScore,BlackScore,doubleDeclined));
 history.Clear();Pending=null;if(WhiteScore>=Target||BlackScore>=Target)Winner=player;}
 public Match NextRound()
 {Require(Winner==0&&RoundEnded,"Cannot start next round.");var m=Copy();bool wasCrawford=Crawford;m.Board=Board.Initial();m.Round++;m.Cube=1;m.CubeOwner=0;m.Pending=null;m.history.Clear();

@@ -132,7 +132,7 @@ namespace SimpleBackgammon.Prototype {
             else {Change(match.OfferResignation(board.Turn,lv));OfferReply();}});}
             Button(card,"Weiterspielen",Close);
         }
-        int ResignPoints(int level)=>match.Cube*(match.Jacoby&&match.CubeOwner==0?1:level);
+        int ResignPoints(int level)=>match.Cube*match.ScoredLevel(level);
         void OfferReply() {
             if(OnlineMode){OnlineOfferReply();return;}
             if(replaying) return;var o=match.Pending;if(o==null)return;
