@@ -4,7 +4,7 @@ namespace SimpleBackgammon.Core{
 [Serializable]public sealed class OfferData{public int Kind;public int From;public int Level;public int Chain;}
 [Serializable]public sealed class RoundData{public int Round;public int Winner;public int Level;public int Cube;public int Points;public int WhiteScore;public int BlackScore;public bool DoubleDeclined;}
 [Serializable]public sealed class MatchData
-{public Board Board=null!;public int Target,WhiteScore,BlackScore,Round,Cube,CubeOwner,Winner;public bool Crawford,CrawfordUsed,HasPending;
+{public Board Board=null!;public int Target,WhiteScore,BlackScore,Round,Cube,CubeOwner,Winner,WhiteRolls,BlackRolls;public bool Crawford,CrawfordUsed,HasPending,Jacoby,Holland,Beavers,HollandActive;
 public OfferData? Pending;public Board[] History=null!;public RoundData[] Results=null!;}
 [Serializable]public sealed class BotStateData
 {public int Selection;public int Round;public int Rolls;public int Seed;public bool PreRollChecked;public bool ResignOffered;public bool UnfairDoubleUsed;

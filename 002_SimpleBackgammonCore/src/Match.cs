@@ -81,7 +81,7 @@ Crawford=crawford,CrawfordUsed=used,Pending=offer,Jacoby=jacoby,Holland=holland,
 history=[],results=[]};
 }
 public MatchData Export()=>new(){Board=Board.Copy(),Target=Target,WhiteScore=WhiteScore,BlackScore=BlackScore,Round=Round,Cube=Cube,
-CubeOwner=CubeOwner,Winner=Winner,Crawford=Crawford,CrawfordUsed=CrawfordUsed,HasPending=Pending!=null,
+CubeOwner=CubeOwner,Winner=Winner,Crawford=Crawford,CrawfordUsed=CrawfordUsed,HasPending=Pending!=null,Jacoby=Jacoby,Holland=Holland,Beavers=Beavers,WhiteRolls=WhiteRolls,BlackRolls=BlackRolls,HollandActive=HollandActive,
 Pending=Pending==null?null:new OfferData{Kind=(int)Pending.Kind,From=Pending.From,Level=Pending.Level,Chain=Pending.Chain},History=history.Select(b=>b.Copy()).ToArray(),
 Results=results.Select(r=>new RoundData{Round=r.Round,Winner=r.Winner,Level=r.Level,Cube=r.Cube,Points=r.Points,WhiteScore=r.WhiteScore,BlackScore=r.BlackScore,DoubleDeclined=r.DoubleDeclined}).ToArray()};
 
@@ -161,6 +161,6 @@ Check(before.Turn==d.Board.Turn&&before.Rolled&&before.Winner==0,"Ungültiger Un
 // board, so undo can replay only real moves.
 Check(Rules.Legal(before).Any(m=>SameBoard(Rules.Commit(before,m),after)),"Ungültiger Undo-Zug.");}
 return new Match{Board=d.Board.Copy(),Target=d.Target,WhiteScore=white,BlackScore=black,Round=d.Round,Cube=d.Cube,CubeOwner=d.CubeOwner,Winner=d.Winner,
-Crawford=d.Crawford,CrawfordUsed=d.CrawfordUsed,Pending=!d.HasPending?null:new Offer((OfferKind)d.Pending!.Kind,d.Pending.From,d.Pending.Level,d.Pending.Chain),
+Crawford=d.Crawford,CrawfordUsed=d.CrawfordUsed,Jacoby=d.Jacoby,Holland=d.Holland,Beavers=d.Beavers,WhiteRolls=d.WhiteRolls,BlackRolls=d.BlackRolls,HollandActive=d.HollandActive,Pending=!d.HasPending?null:new Offer((OfferKind)d.Pending!.Kind,d.Pending.From,d.Pending.Level,d.Pending.Chain),
 history=d.History.Select(b=>b.Copy()).ToList(),results=d.Results.Select(r=>new RoundResult(r.Round,r.Winner,r.Level,r.Cube,r.WhiteScore,r.BlackScore,r.DoubleDeclined)).ToList()};}
 }}

@@ -332,8 +332,8 @@ namespace SimpleBackgammon.Presentation
                 float spacing = count <= 1 ? 0 : Mathf.Min(42, 170f / (count - 1));
                 for (int k = 0; k < count; k++) Checker(g, new Vector2(r.center.x, top ? 96 + k * spacing : 572 - k * spacing), 26, PointsAt(n) > 0, selected == Canon(n) || (k == count - 1 && Source(Canon(n))));
             }
-            for (int n = 0; n < TopBar; n++) Checker(g, new Vector2(458, 218 - n * 10f), 17, true, Source(-1));
-            for (int n = 0; n < BottomBar; n++) Checker(g, new Vector2(458, 434 + n * 10f), 17, false, Source(-1));
+            for (int n = 0; n < TopBar; n++) Checker(g, new Vector2(458, 218 - n * 10f), 17, true, DisplayTurn == 1 && Source(-1));
+            for (int n = 0; n < BottomBar; n++) Checker(g, new Vector2(458, 434 + n * 10f), 17, false, DisplayTurn == -1 && Source(-1));
             for (int n = 0; n < TopOff; n++) Box(g, new Rect(912, 77 + n * 12f, 48, 9), cream);
             for (int n = 0; n < BottomOff; n++) Box(g, new Rect(912, 580 - n * 12f, 48, 9), Hex("8B939C"));
             if (Target(24)) Box(g, new Rect(905, DisplayTurn == 1 ? 65f : 389f, 62, 5), Hex("73D5B6"));

@@ -92,7 +92,7 @@ namespace SimpleBackgammon.Prototype
         {
             // Authentication is restored only when a parked profile exists; a null profile leaves
             // the player signed out even if a token was parked.
-            accessToken=previousAccountToken; onlineProfile=previousAccountProfile; onlineAuthenticated=onlineProfile!=null; previousAccountToken=null; previousAccountProfile=null; Close(); profileTab=0; ShowOnlineProfile();
+            accessToken=previousAccountToken; onlineProfile=previousAccountProfile; onlineAuthenticated=onlineProfile!=null; onlineBan=onlineProfile?.bannedUntil??0; previousAccountToken=null; previousAccountProfile=null; Close(); profileTab=0; ShowOnlineProfile();
         }
         private void RestoreOnlineError()
         {

@@ -61,6 +61,8 @@ public class MatchTests
         Assert.Equal(2, restored.Pending.Chain);
         m = restored.Answer(-1, true);
         Assert.Equal((8, 1), (m.Cube, m.CubeOwner));
+        // A restored beaver offer keeps the rule and the chain, so the raccoon stays open.
+        Assert.True(Match.Restore(Match.Start(9, beavers: true).OfferDouble(1).Beaver(-1).Export()).CanBeaver(1));
         var forged = Match.Start(9, beavers: true).OfferDouble(1).Beaver(-1).Export(); forged.Pending.Chain = 0;
         Assert.Throws<InvalidDataException>(() => Match.Restore(forged));
     }
