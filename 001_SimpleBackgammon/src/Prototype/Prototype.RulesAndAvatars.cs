@@ -12,46 +12,40 @@ public sealed partial class Prototype : MonoBehaviour
 {
 	private VisualElement AddMatchRuleRow(VisualElement parent, Dictionary<string, Toggle> outToggles, Func<string, bool> initialValue, Action<string, bool> onChanged)
 	{
-		VisualElement visualElement = new VisualElement();
-		visualElement.style.flexDirection = FlexDirection.Row;
-		visualElement.style.flexWrap = Wrap.Wrap;
-		visualElement.style.alignItems = Align.Center;
-		visualElement.style.marginTop = 6f;
-		parent.Add(visualElement);
-		(string, string, string)[] matchRuleOptions = MatchRuleOptions;
-		for (int num = 0; num < matchRuleOptions.Length; num++)
+		VisualElement row = new VisualElement();
+		row.style.flexDirection = FlexDirection.Row;
+		row.style.flexWrap = Wrap.Wrap;
+		row.style.alignItems = Align.Center;
+		row.style.marginTop = 6f;
+		parent.Add(row);
+		foreach (var (id, label, info) in MatchRuleOptions)
 		{
-			var (id, label, info) = matchRuleOptions[num];
-			VisualElement visualElement2 = new VisualElement();
-			visualElement2.style.flexDirection = FlexDirection.Row;
-			visualElement2.style.alignItems = Align.Center;
-			visualElement2.style.marginRight = 14f;
-			visualElement.Add(visualElement2);
+			VisualElement rule = new VisualElement();
+			rule.style.flexDirection = FlexDirection.Row;
+			rule.style.alignItems = Align.Center;
+			rule.style.marginRight = 14f;
+			row.Add(rule);
 			Toggle toggle = new(T(label))
 			{
 				value = initialValue(id)
 			};
-			visualElement2.Add(toggle);
-			// Per-iteration copies keep each callback bound to its own rule.
-			string text = id;
+			rule.Add(toggle);
 			toggle.RegisterValueChangedCallback(delegate (ChangeEvent<bool> e)
 			{
-				onChanged?.Invoke(text, e.newValue);
+				onChanged?.Invoke(id, e.newValue);
 			});
-			string labelKey = label;
-			string infoKey = info;
-			IconButton(visualElement2, LobbyIcon("info"), T(labelKey), delegate
+			IconButton(rule, LobbyIcon("info"), T(label), delegate
 			{
-				ShowRuleInfo(labelKey, infoKey);
+				ShowRuleInfo(label, info);
 			}, compact: true);
 			if (outToggles != null)
 			{
 				// If an id appears more than once, the last toggle built for it replaces the
 				// earlier one.
-				outToggles[text] = toggle;
+				outToggles[id] = toggle;
 			}
 		}
-		return visualElement;
+		return row;
 	}
 
 	private void RoomRuleBadges(VisualElement parent, bool jacoby, bool holland, bool beavers)
@@ -61,21 +55,19 @@ public sealed partial class Prototype : MonoBehaviour
 		{
 			return;
 		}
-		(string, string, string)[] matchRuleOptions = MatchRuleOptions;
-		for (int num = 0; num < matchRuleOptions.Length; num++)
+		foreach (var (id, labelKey, _) in MatchRuleOptions)
 		{
-			var (id, labelKey, _) = matchRuleOptions[num];
 			// Any id other than "jacoby" or "holland" is read as the beavers flag, so each entry
 			// in MatchRuleOptions must be one of these three rules.
 			if (!(id == "jacoby" ? jacoby : id == "holland" ? holland : beavers))
 			{
 				continue;
 			}
-			Label label = OnlineLabel((id == "jacoby") ? "J" : ((id == "holland") ? "H" : "B/R"));
+			Label label = OnlineLabel(id == "jacoby" ? "J" : id == "holland" ? "H" : "B/R");
 			label.style.marginTop = 0f;
 			label.style.marginRight = 4f;
 			label.style.fontSize = 10f;
-			label.style.color = new StyleColor(new Color(0.41568628f, 0.67058825f, 0.9764706f));
+			label.style.color = new Color(0.41568628f, 0.67058825f, 0.9764706f);
 			AttachTooltip(label, T(labelKey));
 			parent.Add(label);
 		}
@@ -83,54 +75,50 @@ public sealed partial class Prototype : MonoBehaviour
 
 	private void ShowRuleInfo(string titleKey, string bodyKey)
 	{
-		VisualElement visualElement = NestedDialog(T(titleKey));
+		VisualElement panel = NestedDialog(T(titleKey));
 		Label label = OnlineLabel(T(bodyKey));
 		label.style.whiteSpace = WhiteSpace.Normal;
-		visualElement.Add(label);
-		Button(visualElement, T("OK"), CloseNested);
+		panel.Add(label);
+		Button(panel, T("OK"), CloseNested);
 	}
 
 	private void ShowJoinRules(int target, bool jacoby, bool holland, bool beavers, string creatorName, Action confirmJoin)
 	{
 		// The open dialog is closed before the rules dialog replaces it.
 		Close();
-		VisualElement visualElement = Dialog(T("Sonderregeln dieser Partie"));
+		VisualElement panel = Dialog(T("Sonderregeln dieser Partie"));
 		if (!string.IsNullOrEmpty(creatorName))
 		{
-			visualElement.Add(OnlineLabel(creatorName + " · " + O("lobby.4") + ": " + target.ToString()));
+			panel.Add(OnlineLabel(creatorName + " · " + O("lobby.4") + ": " + target));
 		}
-		visualElement.Add(OnlineLabel(T("Der Ersteller dieser Partie hat folgende Sonderregeln festgelegt:")));
-		(string, string, string)[] matchRuleOptions = MatchRuleOptions;
-		for (int num = 0; num < matchRuleOptions.Length; num++)
+		panel.Add(OnlineLabel(T("Der Ersteller dieser Partie hat folgende Sonderregeln festgelegt:")));
+		foreach (var (id, label, info) in MatchRuleOptions)
 		{
-			var (id, label, info) = matchRuleOptions[num];
 			// Same mapping as in RoomRuleBadges: ids other than "jacoby" and "holland" fall
 			// through to beavers.
-			bool flag = ((id == "jacoby") ? jacoby : ((id == "holland") ? holland : beavers));
-			VisualElement visualElement2 = new VisualElement();
-			visualElement2.style.flexDirection = FlexDirection.Row;
-			visualElement2.style.alignItems = Align.Center;
-			visualElement2.style.marginTop = 4f;
-			visualElement.Add(visualElement2);
-			visualElement2.Add(OnlineLabel((flag ? "✓ " : "– ") + T(label)));
-			string labelKey = label;
-			string infoKey = info;
-			IconButton(visualElement2, LobbyIcon("info"), T(labelKey), delegate
+			bool active = id == "jacoby" ? jacoby : id == "holland" ? holland : beavers;
+			VisualElement rule = new VisualElement();
+			rule.style.flexDirection = FlexDirection.Row;
+			rule.style.alignItems = Align.Center;
+			rule.style.marginTop = 4f;
+			panel.Add(rule);
+			rule.Add(OnlineLabel((active ? "✓ " : "– ") + T(label)));
+			IconButton(rule, LobbyIcon("info"), T(label), delegate
 			{
-				ShowRuleInfo(labelKey, infoKey);
+				ShowRuleInfo(label, info);
 			}, compact: true);
 		}
-		VisualElement visualElement3 = new VisualElement();
-		visualElement3.style.flexDirection = FlexDirection.Row;
-		visualElement3.style.marginTop = 12f;
-		visualElement.Add(visualElement3);
-		Button(visualElement3, O("lobby.9"), delegate
+		VisualElement buttons = new VisualElement();
+		buttons.style.flexDirection = FlexDirection.Row;
+		buttons.style.marginTop = 12f;
+		panel.Add(buttons);
+		Button(buttons, O("lobby.9"), delegate
 		{
 			// The dialog closes before the join runs, so confirmJoin may open its own screen.
 			Close();
 			confirmJoin();
 		});
-		Button(visualElement3, T("Abbrechen"), ShowLobby);
+		Button(buttons, T("Abbrechen"), ShowLobby);
 	}
 
 	private Label OnlineLabel(string text)
@@ -145,7 +133,7 @@ public sealed partial class Prototype : MonoBehaviour
 
 	private void SaveAccess(string token)
 	{
-		this.accessToken = token;
+		accessToken = token;
 		// accessSaved starts as whatever persistence OnlineAccess reports. It is cleared only when
 		// saving fails with an IO or permission error, and the token still stays in memory for
 		// this session.
@@ -167,11 +155,10 @@ public sealed partial class Prototype : MonoBehaviour
 		// Index 0 loads "avatar01" and index 9 loads "avatar10".
 		while (avatarTextures.Count <= index)
 		{
-			int count = avatarTextures.Count;
-			Texture2D texture2D = new(2, 2, TextureFormat.RGBA32, mipChain: false);
-			ImageConversion.LoadImage(texture2D, Resources.Load<TextAsset>("Avatars/avatar" + (count + 1).ToString("00")).bytes);
-			texture2D.filterMode = FilterMode.Bilinear;
-			avatarTextures.Add(texture2D);
+			Texture2D texture = new(2, 2, TextureFormat.RGBA32, mipChain: false);
+			texture.LoadImage(Resources.Load<TextAsset>("Avatars/avatar" + (avatarTextures.Count + 1).ToString("00")).bytes);
+			texture.filterMode = FilterMode.Bilinear;
+			avatarTextures.Add(texture);
 		}
 		return avatarTextures[index];
 	}
@@ -198,21 +185,21 @@ public sealed partial class Prototype : MonoBehaviour
 	{
 		Close();
 		onlineLobbyVisible = false;
-		VisualElement visualElement = Dialog(O("avatar"));
-		visualElement.style.maxWidth = 1000f;
+		VisualElement panel = Dialog(O("avatar"));
+		panel.style.maxWidth = 1000f;
 		modal.style.backgroundColor = new Color(0.055f, 0.065f, 0.075f, 1f);
 		modalCloseAction = delegate
 		{
 			Close();
 			completed();
 		};
-		VisualElement visualElement2 = new VisualElement();
-		visualElement2.style.flexDirection = FlexDirection.Row;
-		visualElement2.style.flexWrap = Wrap.Wrap;
-		visualElement2.style.justifyContent = Justify.Center;
-		visualElement.Add(visualElement2);
-		// All 50 avatars are loaded here, one button each.
-		for (int i = 0; i < 50; i++)
+		VisualElement grid = new VisualElement();
+		grid.style.flexDirection = FlexDirection.Row;
+		grid.style.flexWrap = Wrap.Wrap;
+		grid.style.justifyContent = Justify.Center;
+		panel.Add(grid);
+		// All avatars are loaded here, one button each.
+		for (int i = 0; i < AvatarCount; i++)
 		{
 			// Each click handler gets its own copy of the loop index.
 			int pick = i;
@@ -240,20 +227,20 @@ public sealed partial class Prototype : MonoBehaviour
 			button.style.borderBottomLeftRadius = 4f;
 			button.style.borderBottomRightRadius = 4f;
 			// The current choice gets a thicker border in the accent colour.
-			bool flag = i == avatarChoice;
-			button.style.borderLeftWidth = (flag ? 3 : 1);
-			button.style.borderRightWidth = (flag ? 3 : 1);
-			button.style.borderTopWidth = (flag ? 3 : 1);
-			button.style.borderBottomWidth = (flag ? 3 : 1);
-			Color value = (flag ? new Color(0.41568628f, 0.67058825f, 0.9764706f) : new Color(0.26666668f, 0.32156864f, 0.4f));
-			button.style.borderLeftColor = value;
-			button.style.borderRightColor = value;
-			button.style.borderTopColor = value;
-			button.style.borderBottomColor = value;
+			bool current = i == avatarChoice;
+			button.style.borderLeftWidth = current ? 3 : 1;
+			button.style.borderRightWidth = current ? 3 : 1;
+			button.style.borderTopWidth = current ? 3 : 1;
+			button.style.borderBottomWidth = current ? 3 : 1;
+			Color border = current ? new Color(0.41568628f, 0.67058825f, 0.9764706f) : new Color(0.26666668f, 0.32156864f, 0.4f);
+			button.style.borderLeftColor = border;
+			button.style.borderRightColor = border;
+			button.style.borderTopColor = border;
+			button.style.borderBottomColor = border;
 			button.style.backgroundImage = new StyleBackground(Avatar(i));
-			visualElement2.Add(button);
+			grid.Add(button);
 		}
-		Button(visualElement, "Schließen", delegate
+		Button(panel, "Schließen", delegate
 		{
 			Close();
 			completed();
@@ -299,7 +286,7 @@ public sealed partial class Prototype : MonoBehaviour
 		}
 		// The token is stored before the "me" request and is not reset on this path if the reply
 		// is rejected.
-		this.accessToken = text;
+		accessToken = text;
 		SendOnline("me", null, delegate(Reply r)
 		{
 			// The profile is accepted only with a 32-character hex id; anything else is thrown as
@@ -323,24 +310,23 @@ public sealed partial class Prototype : MonoBehaviour
 
 	private void ShowAddExistingAccount()
 	{
-		VisualElement visualElement = NestedDialog(T("Vorhandenes Konto hinzufügen"));
-		visualElement.Add(OnlineLabel(O("secretInfo")));
-		TextField textField = new(O("secret"))
+		VisualElement panel = NestedDialog(T("Vorhandenes Konto hinzufügen"));
+		panel.Add(OnlineLabel(O("secretInfo")));
+		TextField addToken = new(O("secret"))
 		{
 			isPasswordField = true,
 			maxLength = 64
 		};
-		TextField addToken = textField;
 		addToken.Q("unity-text-input")?.AddToClassList("sgb-literal-ltr");
-		visualElement.Add(addToken);
+		panel.Add(addToken);
 		Label addError = OnlineLabel("");
-		addError.style.color = new StyleColor(new Color(1f, 0.45f, 0.35f));
-		visualElement.Add(addError);
-		VisualElement visualElement2 = new VisualElement();
-		visualElement2.style.flexDirection = FlexDirection.Row;
-		visualElement2.style.marginTop = 8f;
-		visualElement.Add(visualElement2);
-		Button(visualElement2, T("Hinzufügen"), delegate
+		addError.style.color = new Color(1f, 0.45f, 0.35f);
+		panel.Add(addError);
+		VisualElement buttons = new VisualElement();
+		buttons.style.flexDirection = FlexDirection.Row;
+		buttons.style.marginTop = 8f;
+		panel.Add(buttons);
+		Button(buttons, T("Hinzufügen"), delegate
 		{
 			SignInWithToken(addToken.value, delegate(string err)
 			{
@@ -352,6 +338,6 @@ public sealed partial class Prototype : MonoBehaviour
 				ShowOnlineProfile();
 			});
 		});
-		Button(visualElement2, T("Abbrechen"), CloseNested);
+		Button(buttons, T("Abbrechen"), CloseNested);
 	}
 }
