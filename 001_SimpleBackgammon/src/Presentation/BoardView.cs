@@ -70,12 +70,12 @@ namespace SimpleBackgammon.Presentation
         private Color gold = Hex("E5BD70"), felt = Hex("253C38");
         private Color cream = Hex("E6D8BB"), rust = Hex("9F6044"), frame = Hex("805536"), inner = Hex("543923");
         private Color barColor = Hex("765235"), offColor = Hex("192B28");
-        private float tikFraction = -1f;
-        private bool tikBlink = false;
-        private bool tikBlinkOn = true;
+        private float timerFraction = -1f;
+        private bool timerBlink = false;
+        private bool timerBlinkOn = true;
         private bool instructionBlinkOn = true;
         public string Instruction;
-        private const float sixty = 60f;
+        private const float TrayWidth = 60f;
         private Label instructionLabel;
         public bool Mirror;   // inverts the board and its click input together
         /// <summary>
@@ -132,8 +132,8 @@ namespace SimpleBackgammon.Presentation
                     for (int s = 0; s < 2; s++) if (DieRect(s).Contains(p))
                     { quickTap.Reset(); if (PlayableSlot(s)) DieClicked?.Invoke(DieValue(s)); return; }
                     // The bear-off tray always sends 24, whether or not the board is mirrored.
-                    if (new Rect(906, 64, sixty, 530).Contains(p)) { quickTap.Reset(); PointClicked?.Invoke(24); return; }
-                    if (new Rect(438, 64, 40, 530).Contains(p)) { PointTap(-1, p, e); return; }
+                    if (new Rect(906, 64, TrayWidth, 530).Contains(p)) { quickTap.Reset(); PointClicked?.Invoke(Move.Off); return; }
+                    if (new Rect(438, 64, 40, 530).Contains(p)) { PointTap(Move.Bar, p, e); return; }
                     for (int i = 0; i < 24; i++) if (PointRect(i).Contains(p))
                     { PointTap(i, p, e); return; }
                     // A tap on empty felt breaks any pending double tap.
@@ -152,14 +152,14 @@ namespace SimpleBackgammon.Presentation
             // is forced back on, so it never stays hidden after blinking stops.
             schedule.Execute(() =>
             {
-                if (tikFraction >= 0f && tikBlink)
+                if (timerFraction >= 0f && timerBlink)
                 {
-                    tikBlinkOn = !tikBlinkOn;
+                    timerBlinkOn = !timerBlinkOn;
                     MarkDirtyRepaint();
                 }
-                else if (!tikBlinkOn)
+                else if (!timerBlinkOn)
                 {
-                    tikBlinkOn = true;
+                    timerBlinkOn = true;
                 }
                 if (instructionLabel != null)
                 {
@@ -168,25 +168,25 @@ namespace SimpleBackgammon.Presentation
                 }
             }).Every(500);
         }
-        public void SetTik(float fraction, bool blink)
+        public void SetTimer(float fraction, bool blink)
         {
             fraction = Mathf.Clamp01(fraction);
-            if (!blink) tikBlinkOn = true;
+            if (!blink) timerBlinkOn = true;
             // Skips the repaint when nothing visible changed. The blink phase was already forced
             // on above.
-            if (Mathf.Approximately(tikFraction, fraction) && tikBlink == blink) return;
-            tikFraction = fraction; tikBlink = blink; MarkDirtyRepaint();
+            if (Mathf.Approximately(timerFraction, fraction) && timerBlink == blink) return;
+            timerFraction = fraction; timerBlink = blink; MarkDirtyRepaint();
         }
-        public void HideTik()
+        public void HideTimer()
         {
-            if (tikFraction < 0f) return;
-            tikFraction = -1f; tikBlink = false; tikBlinkOn = true; MarkDirtyRepaint();
+            if (timerFraction < 0f) return;
+            timerFraction = -1f; timerBlink = false; timerBlinkOn = true; MarkDirtyRepaint();
         }
 
         private void PointTap(int source, Vector2 position, PointerUpEvent e)
         {
             bool hit = false;
-            if (source == -1)
+            if (source == Move.Bar)
             {
                 // Only the side to move can tap its bar checkers. The stack is drawn on the
                 // display side of that player, so the hit centres follow the same layout as Draw.
@@ -280,7 +280,7 @@ namespace SimpleBackgammon.Presentation
                 // checkers become hard to count.
                 if (count > 5) Text(count.ToString(), new Rect(r.x + 19, top ? 238 : 378, 30, 25), 16, PointsAt(i) > 0 ? Hex("282B2D") : Color.white);
             }
-            Text("AUS", new Rect(909, 42, sixty - 6, 20), 11, cream);
+            Text("AUS", new Rect(909, 42, TrayWidth - 6, 20), 11, cream);
             Text(TopOff.ToString(), new Rect(915, 274, 40, 20), 14, cream);
             Text(BottomOff.ToString(), new Rect(915, 360, 40, 20), 14, cream);
             if (TopBar > 0) Text(TopBar.ToString(), new Rect(440, 268, 36, 22), 14, cream);
@@ -332,20 +332,20 @@ namespace SimpleBackgammon.Presentation
                 float spacing = count <= 1 ? 0 : Mathf.Min(42, 170f / (count - 1));
                 for (int k = 0; k < count; k++) Checker(g, new Vector2(r.center.x, top ? 96 + k * spacing : 572 - k * spacing), 26, PointsAt(n) > 0, selected == Canon(n) || (k == count - 1 && Source(Canon(n))));
             }
-            for (int n = 0; n < TopBar; n++) Checker(g, new Vector2(458, 218 - n * 10f), 17, true, DisplayTurn == 1 && Source(-1));
-            for (int n = 0; n < BottomBar; n++) Checker(g, new Vector2(458, 434 + n * 10f), 17, false, DisplayTurn == -1 && Source(-1));
+            for (int n = 0; n < TopBar; n++) Checker(g, new Vector2(458, 218 - n * 10f), 17, true, DisplayTurn == 1 && Source(Move.Bar));
+            for (int n = 0; n < BottomBar; n++) Checker(g, new Vector2(458, 434 + n * 10f), 17, false, DisplayTurn == -1 && Source(Move.Bar));
             for (int n = 0; n < TopOff; n++) Box(g, new Rect(912, 77 + n * 12f, 48, 9), cream);
             for (int n = 0; n < BottomOff; n++) Box(g, new Rect(912, 580 - n * 12f, 48, 9), Hex("8B939C"));
-            if (Target(24)) Box(g, new Rect(905, DisplayTurn == 1 ? 65f : 389f, 62, 5), Hex("73D5B6"));
-            if (tikFraction >= 0f)
+            if (Target(Move.Off)) Box(g, new Rect(905, DisplayTurn == 1 ? 65f : 389f, 62, 5), Hex("73D5B6"));
+            if (timerFraction >= 0f)
             {
                 Rect track = new Rect(12, 54, 10, 551);
                 Box(g, track, Hex("10201D"));
                 // The fill grows upward from the bottom. At fraction 0.25 it is about 138 units
                 // high and uses the below-half colour.
-                float h = track.height * tikFraction;
+                float h = track.height * timerFraction;
                 Rect fill = new Rect(track.x, track.y + track.height - h, track.width, h);
-                if (!tikBlink || tikBlinkOn) Box(g, fill, tikFraction <= .5f ? Hex("E2A33D") : Hex("6FBF8B"));
+                if (!timerBlink || timerBlinkOn) Box(g, fill, timerFraction <= .5f ? Hex("E2A33D") : Hex("6FBF8B"));
             }
             // Die plaques: highlight frame, face and pips, greyed when the slot's value is unusable.
             if (board.Winner != 0) return;

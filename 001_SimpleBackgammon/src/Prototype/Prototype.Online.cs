@@ -276,16 +276,16 @@ namespace SimpleBackgammon.Prototype
             onlineBanner.text = onlineNotice ?? "";
             onlineBanner.style.display = string.IsNullOrEmpty(onlineNotice) ? DisplayStyle.None : DisplayStyle.Flex;
             if (!string.IsNullOrEmpty(onlineNotice)) onlineBanner.BringToFront();
-            Clock panda = onlineState?.state?.discipline;
+            Clock clock = onlineState?.state?.discipline;
             // The turn timer is hidden in private matches, for spectators and when the clock
             // belongs to the opponent.
-            if (!OnlineActive || onlineState.@private || onlineWatching || panda == null || panda.actor != onlineState.player) { view?.HideTik(); return; }
+            if (!OnlineActive || onlineState.@private || onlineWatching || clock == null || clock.actor != onlineState.player) { view?.HideTimer(); return; }
             // The server time is advanced by the local time since the last reply, so the timer
             // keeps running between polls. Example: serverTime 1000, 2.4 s since the reply and
             // since 970 give an age of 32.
-            long age = (long)(onlineState.serverTime + (long)(Time.unscaledTime - onlineStateAt) - panda.since);
-            // The bar empties over TikSeconds; from 60 s on the warning flag is set.
-            view?.SetTik(1f - Mathf.Clamp01((float)age / TikSeconds), age >= 60f);
+            long age = onlineState.serverTime + (long)(Time.unscaledTime - onlineStateAt) - clock.since;
+            // The bar empties over TimerSeconds; from 60 s on the warning flag is set.
+            view?.SetTimer(1f - Mathf.Clamp01(age / TimerSeconds), age >= 60f);
         }
 
         private void OnlineOfferReply()

@@ -54,7 +54,7 @@ namespace SimpleBackgammon.Prototype
         Image onlineEntryIcon;
         Label onlineBanner, challengeBanner;
         string pendingChallengeRoom, closedShownFor;
-        const float TikSeconds = 120f;
+        const float TimerSeconds = 120f;
         UnityWebRequest onlineRequest; int onlineEpoch; bool onlineBusy;
         string accessToken;
         Match match; int die; float advanceAt;
