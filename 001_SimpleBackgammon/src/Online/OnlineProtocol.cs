@@ -224,8 +224,8 @@ public static class Protocol {
             (uri.Host != "callaza.example" && uri.Host != "www.callaza.example")) return null;
         // Query and fragment are searched together, query parts first. The first invite= or join=
         // value that is 48-character hex wins. Values are not URL-decoded.
-        var fragment = (uri.Query.TrimStart('?') + "&" + uri.Fragment.TrimStart('#')).Split('&');
-        foreach (var part in fragment) {
+        var parts = (uri.Query.TrimStart('?') + "&" + uri.Fragment.TrimStart('#')).Split('&');
+        foreach (var part in parts) {
             var pair = part.Split('=');
             if (pair.Length == 2 && (pair[0] == "invite" || pair[0] == "join") && Hex(pair[1], 48))
                 return pair[1];
@@ -238,8 +238,8 @@ public static class Protocol {
     /// is passed on as a number.
     /// </summary>
     public static object Point(int value, bool from) {
-        if (from && value == -1) return "bar";
-        if (!from && value == 24) return "off";
+        if (from && value == Move.Bar) return "bar";
+        if (!from && value == Move.Off) return "off";
         return value;
     }
 

@@ -38,8 +38,7 @@ namespace SimpleBackgammon.Prototype
             var name = new TextField(T("Name")) { value = standard ? T(original.Name) : original.Name, maxLength = 32 }; contents.Add(name);
             var evaluation = new DropdownField(T("Bewertung"), new List<string>{"Ausgewogen","Rennen / PIP","Blockaden / sichere Punkte","Angriff / Schlagen"}.Select(T).ToList(), original.Evaluation, null, null); contents.Add(evaluation); FixPopupHover(evaluation);
             var depth = new DropdownField(T("Vorausschau"), new List<string>{"Eigener Würfelzug","+ gegnerische Antwort","+ nächster eigener Würfelzug"}.Select(T).ToList(), original.Depth, null, null); contents.Add(depth); FixPopupHover(depth);
-            // Both chance sliders use AvatarCount as their lower bound.
-            var risk=Slider("Risiko: vorsichtig → offensiv",0,100,original.Risk); var doubling=Slider("Doppeln ab eigener Chance (%)",AvatarCount,100,original.DoubleChance); var delay=Slider("Doppeln nach eigenen Würfen",0,30,original.DoubleAfter); var resignChance=Slider("Aufgeben ab deiner Chance (%)",AvatarCount,100,original.ResignChance);
+            var risk=Slider("Risiko: vorsichtig → offensiv",0,100,original.Risk); var doubling=Slider("Doppeln ab eigener Chance (%)",50,100,original.DoubleChance); var delay=Slider("Doppeln nach eigenen Würfen",0,30,original.DoubleAfter); var resignChance=Slider("Aufgeben ab deiner Chance (%)",50,100,original.ResignChance);
             // Standard profiles stay visible but cannot be edited.
             foreach (var field in new VisualElement[]{name,evaluation,depth,risk,doubling,delay,resignChance}) field.SetEnabled(!standard);
             var note = L("Vorausschau ist zeitlich begrenzt. Chancen sind Schätzwerte. Standards: Doppel bei Stellungswert ≥45 nach 5 Würfen; keine Wartezeit bei 2 Punkten Rückstand. Prozentwerte sind Startwerte für eigene Anpassungen."); note.style.whiteSpace = WhiteSpace.Normal; contents.Add(note);
@@ -54,14 +53,14 @@ namespace SimpleBackgammon.Prototype
                 // against what was stored rather than what was first shown. The picker list is
                 // rebuilt without its first entry and reselected silently so the renamed entry
                 // shows without re-running this view.
-                customBotConfigured[index-5]=true;customBots[index-5]=profile;original=profile.Copy();SaveBots();picker.choices=Enumerable.ToList(Enumerable.Skip(BotNames(),1));picker.SetValueWithoutNotify(picker.choices[index]);feedback.text=T("Profil lokal gespeichert.");});
+                customBotConfigured[index-5]=true;customBots[index-5]=profile;original=profile.Copy();SaveBots();picker.choices=BotNames().Skip(1).ToList();picker.SetValueWithoutNotify(picker.choices[index]);feedback.text=T("Profil lokal gespeichert.");});
             // The copy target lists only custom profiles, so target.index indexes customBots
             // directly.
             var target = new DropdownField(T("Kopieren auf"), customBots.Select((b,i)=>(i+1)+" · "+b.Name).ToList(), 0, null, null); contents.Add(target); FixPopupHover(target);
             // Copying from a standard profile stores its translated name, since the custom copy is
             // edited by name directly. The view is rebuilt afterwards so all fields reflect the
             // current state.
-            Button(contents,"Zielprofil durch diese Vorlage ersetzen",()=>{customBotConfigured[target.index]=true;customBots[target.index]=original.Copy();if(standard)customBots[target.index].Name=T(original.Name);SaveBots();picker.choices=Enumerable.ToList(Enumerable.Skip(BotNames(),1));picker.SetValueWithoutNotify(picker.choices[index]);ShowBotProfile(contents,picker,index);});
+            Button(contents,"Zielprofil durch diese Vorlage ersetzen",()=>{customBotConfigured[target.index]=true;customBots[target.index]=original.Copy();if(standard)customBots[target.index].Name=T(original.Name);SaveBots();picker.choices=BotNames().Skip(1).ToList();picker.SetValueWithoutNotify(picker.choices[index]);ShowBotProfile(contents,picker,index);});
         }
 
         private void SignInWithIdFile(OnlineAccess.IdFileEntry entry, Label error)

@@ -9,7 +9,6 @@ using UnityEngine.UIElements;
 #if UNITY_ANDROID && !UNITY_EDITOR
 using UnityEngine.Android;
 #endif
-using H=SimpleBackgammon.Presentation.UiText;
 
 namespace SimpleBackgammon.Prototype
 {

@@ -35,7 +35,7 @@ namespace SimpleBackgammon.Prototype
             };
             // Current Unix time in seconds, shared by the ban checks and the room-age fallback so
             // every comparison in one render uses the same instant.
-            long fingerprint = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             if (lobbyTabLabels != null)
             {
                 // Bounded by both arrays, so a shorter label array or a longer count array never
@@ -50,7 +50,7 @@ namespace SimpleBackgammon.Prototype
 
             // The ban notice replaces the searching or notice text set above; onlineBan is a Unix
             // timestamp in seconds, and a value at or below now means no active ban.
-            if (onlineBan > fingerprint)
+            if (onlineBan > now)
             {
                 lobbyMessage.text = O("lobby.25") + " " +
                     DateTimeOffset.FromUnixTimeSeconds(onlineBan).ToLocalTime().ToString("g") + " · " + O("ban.2");
@@ -255,7 +255,7 @@ namespace SimpleBackgammon.Prototype
                         // rooms show only the remainder. A createdAt of 0 or below leaves the cell
                         // empty.
                         PlayerCell(row, room.createdAt > 0
-                            ? TimeSpan.FromSeconds(Math.Max(0, (onlineLobby?.serverTime ?? fingerprint) - room.createdAt)).ToString(@"hh\:mm\:ss")
+                            ? TimeSpan.FromSeconds(Math.Max(0, (onlineLobby?.serverTime ?? now) - room.createdAt)).ToString(@"hh\:mm\:ss")
                             : "", "sgb-room-age");
                     }
                     var action = new VisualElement();
@@ -360,11 +360,11 @@ namespace SimpleBackgammon.Prototype
                     }
                     // bannedUntil is Unix seconds; the remaining time is shown as hh:mm:ss, which
                     // wraps after 24 hours.
-                    if (player.bannedUntil > fingerprint)
+                    if (player.bannedUntil > now)
                     {
                         nameLabel.style.color = new Color(1f, 0.4f, 0.35f);
                         AttachTooltip(nameLabel, O("ban.0") + " " +
-                            TimeSpan.FromSeconds(player.bannedUntil - fingerprint).ToString(@"hh\:mm\:ss"));
+                            TimeSpan.FromSeconds(player.bannedUntil - now).ToString(@"hh\:mm\:ss"));
                     }
                     var countryCell = new VisualElement();
                     countryCell.AddToClassList("sgb-player-country");

@@ -285,7 +285,7 @@ namespace SimpleBackgammon.Prototype
         {
             // Migration chain: a value under "sgb.play.target" wins, then "sgb.online.target",
             // then "sgb.target", then 5.
-            int fallback=PlayerPrefs.GetInt("sgb.online.target",PlayerPrefs.GetInt("sgb.target",5));
+            int fallback=PlayerPrefs.GetInt("sgb.online.target",PlayerPrefs.GetInt("sgb.target",DefaultTarget));
             // Any stored value is clamped into 1..99, e.g. 0 reads as 1 and 150 as 99.
             return Mathf.Clamp(PlayerPrefs.GetInt("sgb.play.target",fallback),1,99);
         }

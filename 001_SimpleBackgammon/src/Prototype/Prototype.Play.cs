@@ -221,14 +221,14 @@ namespace SimpleBackgammon.Prototype {
                 // wins.
                 for(int i=0;i<24;i++){int delta=(neu.Points[i]-alter.Points[i])*dir;if(delta<0)from=i;if(delta>0)to=i;}
                 // Bar entry and bearing off don't show up on the 24 points, so they override the
-                // scan: -1 marks the bar as source and 24 marks off the board as target. The
-                // display adds one, so points read 1 to 24.
-                if(neu.Bar(dir)<alter.Bar(dir))from=-1;if(neu.Off(dir)>alter.Off(dir))to=24;
+                // scan: Move.Bar marks the bar as source and Move.Off marks off the board as
+                // target. The display adds one, so points read 1 to 24.
+                if(neu.Bar(dir)<alter.Bar(dir))from=Move.Bar;if(neu.Off(dir)>alter.Off(dir))to=Move.Off;
                 // The dice used are those that vanished from the remaining dice. Removing one copy
                 // per remaining die keeps doubles right, e.g. 4,4,4,4 down to 4,4 leaves 4,4 as
                 // used.
                 var used=alter.Dice.ToList();foreach(int d in neu.Dice)used.Remove(d);
-                text=Side(dir)+": "+(from==-1?T("Bar"):(from+1).ToString())+" → "+(to==24?T("Aus"):(to+1).ToString())+" · "+T("Würfel")+" "+string.Join(",",used);
+                text=Side(dir)+": "+(from==Move.Bar?T("Bar"):(from+1).ToString())+" → "+(to==Move.Off?T("Aus"):(to+1).ToString())+" · "+T("Würfel")+" "+string.Join(",",used);
                 // A rise in the opponent's bar count means this move hit a checker.
                 if(neu.Bar(-dir)>alter.Bar(-dir))text+=T(" · geschlagen");
             }

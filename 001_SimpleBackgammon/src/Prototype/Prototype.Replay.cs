@@ -8,8 +8,6 @@ using UnityEngine;
 using UnityEngine.TextCore.Text;
 using UnityEngine.UIElements;
 using UnityEngine.Networking;
-using FontWeight = UnityEngine.FontStyle;
-using H=SimpleBackgammon.Presentation.UiText;
 
 namespace SimpleBackgammon.Prototype
 {

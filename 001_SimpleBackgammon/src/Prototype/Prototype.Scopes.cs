@@ -48,7 +48,7 @@ namespace SimpleBackgammon.Prototype
             /// reopened.
             /// </summary>
             internal void OnProfileReply(Reply r) { if (r.profile != null) owner.onlineProfile = r.profile; owner.Close(); owner.ShowOnlineProfile(); }
-            internal void OnLanguageChanged(UI.ChangeEvent<string> a)
+            internal void OnLanguageChanged(UI.ChangeEvent<string> e)
             {
                 // An index of -1 means nothing is selected, and topCodes cannot be indexed with
                 // it.
@@ -59,7 +59,7 @@ namespace SimpleBackgammon.Prototype
                 UnityEngine.PlayerPrefs.SetString("sgb.online.name", name.value);
                 owner.Close(); owner.BuildInterface(); owner.ShowOnlineProfile();
             }
-            internal void OnDialectChanged(UI.ChangeEvent<string> a)
+            internal void OnDialectChanged(UI.ChangeEvent<string> e)
             {
                 // Same guard as the language list: with no selection there is no dialect code to
                 // apply.
@@ -134,7 +134,7 @@ namespace SimpleBackgammon.Prototype
             public UI.DropdownField themes;
             public UI.Label scaleValue;
             public Prototype.ProfileScope profile;
-            internal void OnThemeChanged(UI.ChangeEvent<string> a) { profile.owner.theme = themes.index; profile.owner.SaveSettings(); profile.owner.view.ApplyTheme(profile.owner.theme); profile.owner.Refresh(); }
+            internal void OnThemeChanged(UI.ChangeEvent<string> e) { profile.owner.theme = themes.index; profile.owner.SaveSettings(); profile.owner.view.ApplyTheme(profile.owner.theme); profile.owner.Refresh(); }
             /// <summary>
             /// Each step changes the scale by 0.05, and the label shows the current scale as a
             /// whole percentage; for example, 1.0 becomes 0.95 and shows "95%".
@@ -243,7 +243,7 @@ namespace SimpleBackgammon.Prototype
                 if (Protocol.Hex(r.roomId, 32)) owner.OpenOnlineRoom(r.roomId, false); else { owner.onlineSearching = true; owner.Close(); owner.ShowLobby(); }
             }
             internal void CancelSearch() => owner.SendOnline("cancel", null, OnSearchCancelled, false);
-            internal void OnSearchCancelled(Reply a) { owner.onlineSearching = false; owner.Close(); owner.ShowLobby(); }
+            internal void OnSearchCancelled(Reply r) { owner.onlineSearching = false; owner.Close(); owner.ShowLobby(); }
         }
         private sealed class LobbyTabScope { public int index; public Prototype.LobbyScope lobby; internal void SelectTab() { lobby.owner.lobbyTab = index; lobby.owner.ShowLobby(); } }
         private sealed class InviteScope
@@ -276,7 +276,7 @@ namespace SimpleBackgammon.Prototype
             /// only once the game is offline.
             /// </summary>
             internal void StartOffline() { owner.OfflineAgain(); if (!owner.OnlineMode) { owner.botSelect.index = owner.VisibleBotChoices().IndexOf(pick); owner.NewGame(); } }
-            internal void OnSearchCancelled(Reply a) { owner.onlineSearching = false; StartOffline(); }
+            internal void OnSearchCancelled(Reply r) { owner.onlineSearching = false; StartOffline(); }
         }
         private sealed class ChallengeScope
         {
@@ -351,9 +351,7 @@ namespace SimpleBackgammon.Prototype
                     // JsonUtility throws ArgumentException on malformed JSON, and that is caught
                     // below as well.
                     GameRecording recording = UnityEngine.JsonUtility.FromJson<GameRecording>(File.ReadAllText(info.FullName, Encoding.UTF8));
-                    // The cast to object makes this a plain reference check, with no overloaded
-                    // equality involved.
-                    if ((object)recording == null) throw new InvalidDataException("Die Datei enthält keine Aufzeichnung.");
+                    if (recording == null) throw new InvalidDataException("Die Datei enthält keine Aufzeichnung.");
                     owner.EnterReplay(recording);
                 }
                 catch (Exception error) when (error is IOException || error is InvalidDataException || error is UnauthorizedAccessException || error is ArgumentException || error is OverflowException)
@@ -367,9 +365,9 @@ namespace SimpleBackgammon.Prototype
                 {
                     if (!Directory.Exists(owner.ArchiveFolder)) { saved.Add(owner.L("Keine Einträge")); return; }
                     // Only recordings ending in .sgb.json are listed, newest first by last write
-                    // time, and at most AvatarCount of them.
+                    // time, and at most 50 of them.
                     var files = Directory.GetFiles(owner.ArchiveFolder, "*.sgb.json").OrderByDescending(File.GetLastWriteTimeUtc);
-                    foreach (string entry in files.Take(AvatarCount))
+                    foreach (string entry in files.Take(50))
                     {
                         // Each button captures its own path, so it loads the file whose name it
                         // shows.

@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using H=SimpleBackgammon.Presentation.UiText;
 
 namespace SimpleBackgammon.Prototype {
 public sealed partial class Prototype {

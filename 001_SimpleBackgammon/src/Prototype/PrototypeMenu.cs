@@ -208,7 +208,7 @@ namespace SimpleBackgammon.Prototype
                 info.style.marginTop = 16;
                 p.Add(info);
                 info.Add(L("Simple Backgammon"));
-                info.Add(new Label("3.23.14") { enableRichText = false });
+                info.Add(new Label(BoardView.Version) { enableRichText = false });
                 info.Add(L("© by Erik Beispiel"));
                 VisualElement licenses = new VisualElement();
                 licenses.style.flexDirection = FlexDirection.Row;
@@ -306,8 +306,8 @@ namespace SimpleBackgammon.Prototype
                 {
                     // A result below 0 means the stored avatar matches no choice, and the previous
                     // avatarChoice is kept.
-                    int match = MatchAvatarIndex(onlineProfile.avatar);
-                    if (match >= 0) avatarChoice = match;
+                    int storedAvatar = MatchAvatarIndex(onlineProfile.avatar);
+                    if (storedAvatar >= 0) avatarChoice = storedAvatar;
                 }
                 Label avatarLabel = OnlineLabel(O("avatar"));
                 avatarLabel.style.marginLeft = 16;
@@ -362,8 +362,8 @@ namespace SimpleBackgammon.Prototype
                     List<OnlineAccess.AccountEntry> others = OnlineAccess.LoadAccounts().Where(account => account.token != accessToken).ToList();
                     Foldout accountSwitch = new Foldout { text = T("Konto wechseln"), value = false };
                     p.Add(accountSwitch);
-                    // The text states the device limit of 5 accounts, current account included.
-                    accountSwitch.Add(OnlineLabel(T("Andere Personen können sich hier mit einem eigenen Konto anmelden. Bis zu {0} Konten werden auf diesem Gerät gespeichert.").Replace("{0}", 5.ToString())));
+                    // The text states the device limit of accounts, current account included.
+                    accountSwitch.Add(OnlineLabel(T("Andere Personen können sich hier mit einem eigenen Konto anmelden. Bis zu {0} Konten werden auf diesem Gerät gespeichert.").Replace("{0}", OnlineAccess.MaxAccounts.ToString())));
                     foreach (OnlineAccess.AccountEntry account in others)
                     {
                         OnlineAccess.AccountEntry entry = account;
@@ -391,9 +391,9 @@ namespace SimpleBackgammon.Prototype
                         IconButton(row, LobbyIcon("players"), T("Zu diesem Konto wechseln"), accountScope.SignIn, true);
                         IconButton(row, LobbyIcon("cancel"), T("Konto aus der Liste entfernen"), accountScope.Remove, true);
                     }
-                    // With the current account plus 4 others, the limit of 5 is reached, so the
-                    // buttons for adding another account are hidden.
-                    if (others.Count < 4)
+                    // With the current account plus the others at the limit, the buttons for adding
+                    // another account are hidden.
+                    if (others.Count < OnlineAccess.MaxAccounts - 1)
                     {
                         VisualElement addRow = new VisualElement();
                         addRow.style.flexDirection = FlexDirection.Row;
