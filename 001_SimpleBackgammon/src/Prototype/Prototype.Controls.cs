@@ -129,7 +129,7 @@ namespace SimpleBackgammon.Prototype
             cubeDock.style.marginLeft = 6;
             utilityRow.Add(cubeDock);
             // Center the cube horizontally under the compact score panel
-            cubeDock.style.alignItems = UnityEngine.UIElements.Align.Center;
+            cubeDock.style.alignItems = Align.Center;
             cube = Button(cubeDock, "1", ConfirmDouble);
             cube.style.minWidth = 62;
             cube.style.minHeight = 38;
@@ -253,7 +253,7 @@ namespace SimpleBackgammon.Prototype
             // side -1's turn so each player faces their own pieces. It never rotates while a modal
             // is open.
             bool rotate = !OnlineMode && !UseBot && Application.isMobilePlatform && modal == null && match != null && board.Turn == -1;
-            root.style.rotate = new StyleRotate(new UnityEngine.UIElements.Rotate(new Angle(rotate ? 180 : 0)));
+            root.style.rotate = new StyleRotate(new Rotate(new Angle(rotate ? 180 : 0)));
         }
 
         void UpdateScreenWake()
@@ -496,7 +496,7 @@ namespace SimpleBackgammon.Prototype
             if (!Playing || !board.Rolled) return;
             // A missing result means no legal move matches this source for the chosen die, and the
             // click does nothing.
-            var move = SimpleBackgammon.Presentation.QuickMoveInput.Choose(legal, source, die);
+            var move = QuickMoveInput.Choose(legal, source, die);
             if (move.HasValue)
             {
                 if (OnlineMode) PlayOnline(move.Value);

@@ -154,13 +154,13 @@ namespace SimpleBackgammon.Prototype
             var name=new TextField(T("Profilname")){value=PlayerPrefs.GetString("sgb.online.name",""),maxLength=30}; panel.Add(name);
             var languageRow=new VisualElement(); languageRow.style.flexDirection=FlexDirection.Row; languageRow.style.alignItems=Align.Center; languageRow.style.marginTop=10; panel.Add(languageRow);
             languageRow.Add(OnlineLabel(T("Sprache")));
-            var picker=UiText.TopLevelPicker(); List<string> topCodes=picker.Item1,topLabels=picker.Item2;
+            var (topCodes,topLabels)=UiText.TopLevelPicker();
             bool germanDialect=UiText.IsGermanDialect(UiText.Language);
             // A German dialect is shown as "de" in the top-level list and the exact dialect in the
             // second dropdown; IndexOf returns -1 for unknown codes, so Math.Max falls back to the
             // first entry.
             var language=new DropdownField(topLabels,Math.Max(0,topCodes.IndexOf(germanDialect?"de":UiText.Language))){style={width=160,marginLeft=8}}; languageRow.Add(language); FixPopupHover(language);
-            var dialectPicker=UiText.DialectPicker(); List<string> dialectCodes=dialectPicker.Item1,dialectLabels=dialectPicker.Item2;
+            var (dialectCodes,dialectLabels)=UiText.DialectPicker();
             var dialect=new DropdownField(dialectLabels,Math.Max(0,dialectCodes.IndexOf(germanDialect?UiText.Language:"de"))){style={width=160,marginLeft=8,display=germanDialect?DisplayStyle.Flex:DisplayStyle.None}}; languageRow.Add(dialect); FixPopupHover(dialect);
             // The dialect dropdown is shown only while German is the top-level choice; a negative
             // index means nothing is selected and leaves it as it was.

@@ -73,7 +73,7 @@ namespace SimpleBackgammon.Prototype
             {
                 if (owner.onlineBusy) return;
                 string entered = name.value.Trim();
-                if (entered.Length == 0) { owner.profileMessage.text = Prototype.O("profileName"); return; }
+                if (entered.Length == 0) { owner.profileMessage.text = O("profileName"); return; }
                 string avatar = "data:image/png;base64," + System.Convert.ToBase64String(UnityEngine.ImageConversion.EncodeToPNG(owner.Avatar(owner.avatarChoice)));
                 var fields = Fields("name", entered, "avatar", avatar, "language", UiText.Language);
                 if (owner.SelectedCountry() != null) fields["country"] = owner.SelectedCountry().Code;
@@ -128,12 +128,12 @@ namespace SimpleBackgammon.Prototype
                 else owner.ShowLobby();
             }
         }
-        private sealed class ProfileTabScope { public int index; public Prototype.ProfileScope profile; internal void SelectTab() { profile.owner.profileTab = index; profile.owner.ShowOnlineProfile(); } }
+        private sealed class ProfileTabScope { public int index; public ProfileScope profile; internal void SelectTab() { profile.owner.profileTab = index; profile.owner.ShowOnlineProfile(); } }
         private sealed class AppearanceScope
         {
             public UI.DropdownField themes;
             public UI.Label scaleValue;
-            public Prototype.ProfileScope profile;
+            public ProfileScope profile;
             internal void OnThemeChanged(UI.ChangeEvent<string> e) { profile.owner.theme = themes.index; profile.owner.SaveSettings(); profile.owner.view.ApplyTheme(profile.owner.theme); profile.owner.Refresh(); }
             /// <summary>
             /// Each step changes the scale by 0.05, and the label shows the current scale as a
@@ -145,7 +145,7 @@ namespace SimpleBackgammon.Prototype
         private sealed class IdVisibilityScope
         {
             public bool idVisible;
-            public Prototype.ProfileScope profile;
+            public ProfileScope profile;
             /// <summary>
             /// The request asks for the opposite of the current visibility. The reply handler is
             /// created once and cached on the profile scope for reuse.
@@ -155,7 +155,7 @@ namespace SimpleBackgammon.Prototype
         private sealed class RegistrationScope
         {
             public string entered;
-            public Prototype.ProfileScope profile;
+            public ProfileScope profile;
             internal void OnRegistered(Reply r)
             {
                 // This repeats the registration check in SaveProfile. The rules are the same: the
@@ -176,7 +176,7 @@ namespace SimpleBackgammon.Prototype
         private sealed class AccountScope
         {
             public OnlineAccess.AccountEntry account;
-            public Prototype.ProfileScope profile;
+            public ProfileScope profile;
             /// <summary>
             /// Ignored while another online request is in flight. The after-sign-in handler is
             /// created once and cached.
@@ -190,7 +190,7 @@ namespace SimpleBackgammon.Prototype
         private sealed class TokenScope
         {
             public UI.TextField token;
-            public Prototype.ProfileScope profile;
+            public ProfileScope profile;
             internal void SignIn() => profile.owner.SignInWithToken(token.value, profile.onSignInError ?? (profile.onSignInError = profile.ShowProfileError), profile.onTokenSignedIn ?? (profile.onTokenSignedIn = profile.AfterTokenSignIn));
         }
         private sealed class LobbyScope
@@ -210,7 +210,7 @@ namespace SimpleBackgammon.Prototype
             /// value is written back without raising another change event, and the clamped value is
             /// what gets saved.
             /// </summary>
-            internal void OnTargetChanged(UI.ChangeEvent<int> e) { int value = UnityEngine.Mathf.Clamp(e.newValue, 1, 999); if (value != e.newValue) target.SetValueWithoutNotify(value); Prototype.SavePreferredTarget(value); }
+            internal void OnTargetChanged(UI.ChangeEvent<int> e) { int value = UnityEngine.Mathf.Clamp(e.newValue, 1, 999); if (value != e.newValue) target.SetValueWithoutNotify(value); SavePreferredTarget(value); }
             internal void CreateRoom()
             {
                 if (!owner.ValidTarget(target.value)) return;
@@ -245,11 +245,11 @@ namespace SimpleBackgammon.Prototype
             internal void CancelSearch() => owner.SendOnline("cancel", null, OnSearchCancelled, false);
             internal void OnSearchCancelled(Reply r) { owner.onlineSearching = false; owner.Close(); owner.ShowLobby(); }
         }
-        private sealed class LobbyTabScope { public int index; public Prototype.LobbyScope lobby; internal void SelectTab() { lobby.owner.lobbyTab = index; lobby.owner.ShowLobby(); } }
+        private sealed class LobbyTabScope { public int index; public LobbyScope lobby; internal void SelectTab() { lobby.owner.lobbyTab = index; lobby.owner.ShowLobby(); } }
         private sealed class InviteScope
         {
             public string code;
-            public Prototype.LobbyScope lobby;
+            public LobbyScope lobby;
             public System.Action joinAction;
             internal void OnInvitePeeked(Reply r)
             {
@@ -289,7 +289,7 @@ namespace SimpleBackgammon.Prototype
             /// Same 1 to 999 clamp as the lobby target, and the result is saved as the preferred
             /// target too.
             /// </summary>
-            internal void OnScoreChanged(UI.ChangeEvent<int> e) { int value = UnityEngine.Mathf.Clamp(e.newValue, 1, 999); if (value != e.newValue) score.SetValueWithoutNotify(value); Prototype.SavePreferredTarget(value); }
+            internal void OnScoreChanged(UI.ChangeEvent<int> e) { int value = UnityEngine.Mathf.Clamp(e.newValue, 1, 999); if (value != e.newValue) score.SetValueWithoutNotify(value); SavePreferredTarget(value); }
             internal void OnRoomCreated(Reply r)
             {
                 owner.onlineInvite = r.invite;
@@ -303,7 +303,7 @@ namespace SimpleBackgammon.Prototype
         private sealed class ChallengePrivacyScope
         {
             public bool choice;
-            public Prototype.ChallengeScope challenge;
+            public ChallengeScope challenge;
             internal void Create()
             {
                 // Invalid targets and requests sent while another is pending are ignored. The
@@ -325,17 +325,17 @@ namespace SimpleBackgammon.Prototype
                 // The folder is created first so there is something to open. The trailing
                 // separator makes the file URI point at a directory.
                 try { Directory.CreateDirectory(owner.ArchiveFolder); UnityEngine.Application.OpenURL(new Uri(owner.ArchiveFolder + Path.DirectorySeparatorChar).AbsoluteUri); }
-                catch (Exception error) when (error is IOException || error is UnauthorizedAccessException) { Prototype.FileError(statusText, error); }
+                catch (Exception error) when (error is IOException || error is UnauthorizedAccessException) { FileError(statusText, error); }
             }
             internal void CopyPath()
             {
                 UnityEngine.GUIUtility.systemCopyBuffer = loadPath.value;
-                statusText.text = Prototype.T("Kopiert");
+                statusText.text = T("Kopiert");
             }
             internal void ReplayCurrent()
             {
                 try { owner.EnterReplay(owner.ExportRecording()); }
-                catch (Exception error) when (error is IOException || error is ArgumentException) { Prototype.FileError(statusText, error); }
+                catch (Exception error) when (error is IOException || error is ArgumentException) { FileError(statusText, error); }
             }
             internal void CloseDialog() { owner.Close(); owner.Refresh(); }
             internal void Load(string path)
@@ -355,7 +355,7 @@ namespace SimpleBackgammon.Prototype
                     owner.EnterReplay(recording);
                 }
                 catch (Exception error) when (error is IOException || error is InvalidDataException || error is UnauthorizedAccessException || error is ArgumentException || error is OverflowException)
-                { Prototype.FileError(statusText, error); }
+                { FileError(statusText, error); }
             }
             internal void ListSaved()
             {
@@ -374,11 +374,11 @@ namespace SimpleBackgammon.Prototype
                         string file = entry;
                         owner.Button(saved, Path.GetFileName(file), () => Load(file)).style.whiteSpace = UI.WhiteSpace.Normal;
                     }
-                } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { UI.Label label = new UI.Label(); saved.Add(label); Prototype.FileError(label, e); }
+                } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { UI.Label label = new UI.Label(); saved.Add(label); FileError(label, e); }
             }
         }
         private static class RecordingFile { internal static GameRecording FromJson(string text) => UnityEngine.JsonUtility.FromJson<GameRecording>(text) ?? throw new InvalidDataException("Die Datei enthält keine Aufzeichnung."); }
-        private sealed class SavedFileScope { public string file; public Prototype.FileScope files; internal void Load() => files.Load(file); }
+        private sealed class SavedFileScope { public string file; public FileScope files; internal void Load() => files.Load(file); }
 
         private sealed partial class bq { public UI.DropdownField picker; public Prototype nc; public System.Action onClose; public UI.VisualElement contents; internal void nd(UI.ChangeEvent<string> a) => nc.ShowBotProfile(contents, picker, picker.index); internal void ne() { nc.Close(); if (onClose != null) onClose(); else nc.Refresh(); } }
     }

@@ -18,7 +18,7 @@ namespace SimpleBackgammon.Prototype
             // the new one. Tab switches reach this point after CloseSettings has already run.
             if (modal != null) Close();
             onlineLobbyVisible = false;
-            VisualElement p = Dialog("Einstellungen");
+            VisualElement panel = Dialog("Einstellungen");
             // Damit beim Wechsel von einer Lobby-Liste (hellblauer Hintergrund) wieder der normale dunkle
             // Einstellungshintergrund erscheint.
             modal.style.backgroundColor = new Color(0.055f, 0.065f, 0.075f);
@@ -29,7 +29,7 @@ namespace SimpleBackgammon.Prototype
             // profile tab.
             bool existing = onlineAuthenticated && onlineProfile != null;
             var profileScope = new ProfileScope { owner = this, existing = existing };
-            Label dialogTitle = p.Q<Label>(null, "sgb-window-title");
+            Label dialogTitle = panel.Q<Label>(null, "sgb-window-title");
             VisualElement profileIdentity = null;
             if (dialogTitle != null)
             {
@@ -38,7 +38,7 @@ namespace SimpleBackgammon.Prototype
                 // The heading row is inserted at the title's current index before the title is
                 // moved into it. This keeps the title in its original position, now with the
                 // identity buttons beside it.
-                p.Insert(p.IndexOf(dialogTitle), profileHeading);
+                panel.Insert(panel.IndexOf(dialogTitle), profileHeading);
                 profileHeading.Add(dialogTitle);
                 profileIdentity = new VisualElement();
                 profileIdentity.AddToClassList("sgb-lobby-identity");
@@ -49,7 +49,7 @@ namespace SimpleBackgammon.Prototype
             // Die Tabs und ihre Icons werden explizit als waagerechte Zeile gelayoutet.
             profileTabs.style.flexDirection = FlexDirection.Row;
             profileTabs.style.flexWrap = Wrap.Wrap;
-            p.Add(profileTabs);
+            panel.Add(profileTabs);
             string[] iconNames = new[] { "players", "gamepad", "gear", "info" };
             string[] tabNames = new[] { "Profil", "Spiel", "Darstellung", "Info" };
             // Symbol links neben jeder Tab-Beschriftung.
@@ -81,7 +81,7 @@ namespace SimpleBackgammon.Prototype
                 if (profileIdentity != null) IconButton(profileIdentity, LobbyIcon("cancel"), "Schließen", CloseSettings, true);
                 VisualElement automatic = new VisualElement();
                 automatic.style.marginTop = 16;
-                p.Add(automatic);
+                panel.Add(automatic);
                 automatic.Add(OnlineLabel(T("Diese Voreinstellungen werden beim Erstellen, Suchen und Starten einer neuen Partie übernommen.")));
                 // Punktwahl kompakt neben der Beschriftung, wie im Spielerdialog zum Einzelspiel.
                 VisualElement targetRow = new VisualElement();
@@ -143,7 +143,7 @@ namespace SimpleBackgammon.Prototype
                 VisualElement displayPreferences = new VisualElement();
                 displayPreferences.AddToClassList("sgb-create-row");
                 displayPreferences.style.marginTop = 16;
-                p.Add(displayPreferences);
+                panel.Add(displayPreferences);
                 Toggle pipPreference = new Toggle(T("PIP anzeigen")) { value = showPip };
                 displayPreferences.Add(pipPreference);
                 // Each display toggle saves the complete set of display settings. The toggled
@@ -184,7 +184,7 @@ namespace SimpleBackgammon.Prototype
                 uiScaleContainer.AddToClassList("sgb-create-row");
                 uiScaleContainer.style.marginTop = 10;
                 uiScaleContainer.style.alignItems = Align.Center;
-                p.Add(uiScaleContainer);
+                panel.Add(uiScaleContainer);
                 Label uiScaleLabel = OnlineLabel(T("UI-Größe"));
                 uiScaleLabel.AddToClassList("sgb-create-label");
                 uiScaleContainer.Add(uiScaleLabel);
@@ -206,7 +206,7 @@ namespace SimpleBackgammon.Prototype
                 if (profileIdentity != null) IconButton(profileIdentity, LobbyIcon("cancel"), "Schließen", CloseSettings, true);
                 VisualElement info = new VisualElement();
                 info.style.marginTop = 16;
-                p.Add(info);
+                panel.Add(info);
                 info.Add(L("Simple Backgammon"));
                 info.Add(new Label(BoardView.Version) { enableRichText = false });
                 info.Add(L("© by Erik Beispiel"));
@@ -225,7 +225,7 @@ namespace SimpleBackgammon.Prototype
                 nameRow.style.flexDirection = FlexDirection.Row;
                 nameRow.style.alignItems = Align.Center;
                 nameRow.style.flexWrap = Wrap.Wrap;
-                p.Add(nameRow);
+                panel.Add(nameRow);
                 TextField name = new TextField(T("Profilname"))
                 {
                     value = onlineProfile?.name ?? PlayerPrefs.GetString("sgb.online.name", ""),
@@ -259,7 +259,7 @@ namespace SimpleBackgammon.Prototype
                 }
                 // A change in the country section rebuilds the dialog, so all dependent fields
                 // show the new state.
-                VisualElement localeContainer = CountryInfo(p, () => ShowOnlineProfile());
+                VisualElement localeContainer = CountryInfo(panel, () => ShowOnlineProfile());
                 Label languageLabel = OnlineLabel(T("Sprache"));
                 languageLabel.style.marginLeft = 16;
                 localeContainer.Add(languageLabel);
@@ -297,7 +297,7 @@ namespace SimpleBackgammon.Prototype
                 {
                     profileScope.OnDialectChanged(value);
                 });
-                LanguageFallback(p);
+                LanguageFallback(panel);
                 // A new profile has no stored avatar, so the current choice is always treated as
                 // changed and is sent on sign-up.
                 if (!existing) avatarChanged = true;
@@ -334,14 +334,14 @@ namespace SimpleBackgammon.Prototype
                 // that still holds the spot for later messages.
                 profileMessage = OnlineLabel(onlineNotice ?? "");
                 profileMessage.style.color = new Color(1f, 0.45f, 0.35f);
-                p.Add(profileMessage);
+                panel.Add(profileMessage);
                 if (existing)
                 {
                     VisualElement ratings = new VisualElement();
                     ratings.style.flexDirection = FlexDirection.Row;
                     ratings.style.flexWrap = Wrap.Wrap;
                     ratings.style.alignItems = Align.Center;
-                    p.Add(ratings);
+                    panel.Add(ratings);
                     ratings.Add(OnlineLabel(O("elo") + ": " + Mathf.RoundToInt(onlineProfile.elo)));
                     ratings.Add(OnlineLabel(O("pr") + ": " + PrText(onlineProfile.pr, onlineProfile.prDecisions)));
                     ratings.Add(OnlineLabel(O("lobby.30") + ": " + ReliabilityText(onlineProfile.reliability, onlineProfile.reliabilityGames)));
@@ -361,7 +361,7 @@ namespace SimpleBackgammon.Prototype
                     // switches to other accounts.
                     List<OnlineAccess.AccountEntry> others = OnlineAccess.LoadAccounts().Where(account => account.token != accessToken).ToList();
                     Foldout accountSwitch = new Foldout { text = T("Konto wechseln"), value = false };
-                    p.Add(accountSwitch);
+                    panel.Add(accountSwitch);
                     // The text states the device limit of accounts, current account included.
                     accountSwitch.Add(OnlineLabel(T("Andere Personen können sich hier mit einem eigenen Konto anmelden. Bis zu {0} Konten werden auf diesem Gerät gespeichert.").Replace("{0}", OnlineAccess.MaxAccounts.ToString())));
                     foreach (OnlineAccess.AccountEntry account in others)
@@ -407,7 +407,7 @@ namespace SimpleBackgammon.Prototype
 
                 // Geheimer Schlüssel; bei bestehendem Konto eingeklappt.
                 Foldout secretFoldout = new Foldout { text = O("secret"), value = !existing };
-                p.Add(secretFoldout);
+                panel.Add(secretFoldout);
                 secretFoldout.Add(OnlineLabel(O("secretInfo")));
                 if (existing)
                 {
