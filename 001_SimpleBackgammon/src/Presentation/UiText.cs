@@ -39,7 +39,7 @@ namespace SimpleBackgammon.Presentation
 		// Languages.xml is the single source of truth: which languages exist, their
 		// endonyms, their writing direction, and the picker. Nothing else in this
 		// class names a language; the UI strings are only the JSON rows under
-		// Assets/Resources/UIStrings/<code>.json.
+		// Runtime/Resources/UIStrings/<code>.json.
 		private static void LoadLanguages()
 		{
 			// Languages.xml is read once; later changes to the asset are not picked up.
