@@ -9,7 +9,6 @@ using SimpleBackgammon.Core;
 using SimpleBackgammon.Online;
 using SimpleBackgammon.Presentation;
 using static SimpleBackgammon.Presentation.UiText;
-using OnlineAccess = SimpleBackgammon.Online.OnlineAccess;
 
 namespace SimpleBackgammon.Prototype
 {
