@@ -391,8 +391,8 @@ namespace SimpleBackgammon.Prototype
                         IconButton(row, LobbyIcon("players"), T("Zu diesem Konto wechseln"), accountScope.SignIn, true);
                         IconButton(row, LobbyIcon("cancel"), T("Konto aus der Liste entfernen"), accountScope.Remove, true);
                     }
-                    // With the current account plus the others at the limit, the buttons for adding
-                    // another account are hidden.
+                    // Once the current account and the others reach MaxAccounts, the buttons for
+                    // adding another account are hidden.
                     if (others.Count < OnlineAccess.MaxAccounts - 1)
                     {
                         VisualElement addRow = new VisualElement();
